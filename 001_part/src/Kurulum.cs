@@ -62,7 +62,7 @@ partial class Kurulum : Form
         // not point at an existing ObmeRex exe.
         try { using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) if (k != null) { onceki = k.GetValue(RunAdi) as string; if (!BizimExe(RunExe(onceki))) onceki = k.GetValue(RunAdiYeni) as string; } } catch { }
         tDir = new TextBox { Location = new Point(28, y), Width = 470,
-            Text = DefaultDir(onceki, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Path.GetPathRoot(Environment.SystemDirectory)) };
+            Text = DefaultDir(onceki, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Environment.SystemDirectory.Length > 0 ? Path.GetPathRoot(Environment.SystemDirectory) : "") };
         Button degistir = new Button { Text = "Değiştir...", Location = new Point(508, y - 1), Width = 104, Height = 28 };
         degistir.Click += delegate
         {
@@ -189,44 +189,12 @@ partial class Kurulum : Form
         return res;
     }
 
-    // Ortak klasör yerel bir ağda mı? Buluta/USB'ye giden yollar reddedilir.
-    static string LanProblem(string path)
-    {
-        // Lowercasing, switching to backslashes and adding a trailing backslash let "\box\" match
-        // a folder named Box even at the end of the path. A cloud word anywhere in the path
-        // refuses it, including on a UNC share.
-        string low = path.ToLowerInvariant().Replace('/', '\\') + "\\";
-        string[] bulut = { "onedrive", "google drive", "googledrive", "my drive", "drive'ım",
-                           "dropbox", "icloud", "yandex", "box sync", "\\box\\", "megasync",
-                           "pcloud", "lifebox", "dijital mekan", "nextcloud", "owncloud", "davwwwroot", "@ssl", "sharepoint" };
-        foreach (string a in bulut) if (low.Contains(a)) return "Bulut klasörü kullanılamaz; ana bilgisayarın ağ klasörünü seçin (ör. \\\\TEZGAH-PC\\ObmeRexOrtak).";
-        if (low.StartsWith("\\\\"))
-        {
-            // The host of a UNC path: "\\TEZGAH-PC\ObmeRexOrtak" gives "tezgah-pc". An '@' in the
-            // host means a user or port form, so it is treated as an internet connection.
-            string bak = low.TrimStart('\\'); string svc = bak.Split('\\')[0];
-            if (svc.Contains("@")) return "İnternet üzerinden bağlantı kullanılamaz.";
-            System.Net.IPAddress ip;
-            if (System.Net.IPAddress.TryParse(svc, out ip))
-            { byte[] o = ip.GetAddressBytes();
-              if (o.Length != 4 || !((o[0] == 10) || (o[0] == 192 && o[1] == 168) || (o[0] == 172 && o[1] >= 16 && o[1] <= 31)))
-                  return "Bu adres eczanenin yerel ağında değil."; }
-            else if (svc.Contains(".") && !svc.EndsWith(".local") && !svc.EndsWith(".lan") && !svc.EndsWith(".home"))
-                return "Bu bir internet adresine benziyor; ana bilgisayarın adını kullanın.";
-            return null;
-        }
-        // UNC paths have already returned above, so the first character is read as a drive letter.
-        // Only a removable drive is refused; an unreadable drive passes.
-        try { if (path.Length >= 2 && new DriveInfo(path.Substring(0, 1)).DriveType == DriveType.Removable) return "USB bellek kullanılamaz."; } catch { }
-        return null;
-    }
-
     void CheckShared()
     {
         string d = tShared.Text.Trim();
         // An empty shared folder is valid and means standalone use.
         if (d.Length == 0) { lInfo.Text = "Ortak klasör seçilmedi: program bu bilgisayarda ayrı verilerle çalışır."; lInfo.ForeColor = Sub; return; }
-        string sorun = LanProblem(d);
+        string sorun = LanPath.LanProblem(d);
         if (sorun != null) { lInfo.Text = "✖ " + sorun; lInfo.ForeColor = Color.FromArgb(200, 50, 40); return; }
         if (!Directory.Exists(d)) { lInfo.Text = "⚠ Klasöre ulaşılamıyor. Ana bilgisayar açık mı, klasör ağda paylaşıldı mı?"; lInfo.ForeColor = Color.FromArgb(190, 100, 0); return; }
         // Both the new and legacy data file name patterns count. The message treats each file as
@@ -244,7 +212,7 @@ partial class Kurulum : Form
         {
             // Both checks run before anything is written to disk.
             if (hedef.Length == 0) { MessageBox.Show(this, "Kurulacak klasörü seçin.", Text); return; }
-            if (wDir.Length > 0) { string sorun = LanProblem(wDir); if (sorun != null) { MessageBox.Show(this, sorun, "Bu klasör kullanılamaz", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } }
+            if (wDir.Length > 0) { string sorun = LanPath.LanProblem(wDir); if (sorun != null) { MessageBox.Show(this, sorun, "Bu klasör kullanılamaz", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } }
             string exe = System.IO.Path.Combine(hedef, "ObmeRex.exe");
             string exeEski = System.IO.Path.Combine(hedef, "Veresiye.exe");
             // Install is refused only while a process runs from this exact target path. Copies in

@@ -10,8 +10,6 @@ using System.Speech.Synthesis;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Media;
-using Windows.Data.Pdf;
-using RT = Windows.UI.Xaml;
 
 // Tür alanlarını dolaşma ve kanonik JSON.
 static class Kanon {

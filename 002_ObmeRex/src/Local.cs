@@ -8,8 +8,6 @@ using System.Speech.Synthesis;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Media;
-using Windows.Data.Pdf;
-using RT = Windows.UI.Xaml;
 
 // Bilgisayar başına ayarlar (bu-bilgisayar.txt, anahtar=1/0 satırları).
 static class Local {

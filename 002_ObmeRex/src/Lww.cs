@@ -10,8 +10,6 @@ using System.Speech.Synthesis;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Media;
-using Windows.Data.Pdf;
-using RT = Windows.UI.Xaml;
 
 // Alan-düzeyi LWW: Db'deki her id'li listenin her öğesi ayrı damga alır
 // ("<liste>:<id>"); settings alanlarının her biri ("settings.<anahtar>") ve

@@ -9,10 +9,6 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using Microsoft.CSharp.RuntimeBinder;
-using WinRtStorage = global::Windows.Storage;
-using WinRtQr = global::Windows.Graphics.Imaging;
-using WinRtMedia = global::Windows.Media;
-using WinRtSec = global::Windows.Security.Cryptography;
 using M = global::Medula;
 
 // MEDULA sayfasını ObmeRex'tan doğrudan okuyan, harici bileşen gerektirmeyen okuyucu

@@ -5,8 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-namespace ObmeRex
-{
     static partial class Medula
     {
         public static string WritableHtml(DateTime? next, DateTime today)
@@ -128,4 +126,3 @@ namespace ObmeRex
             return null;
         }
     }
-}
