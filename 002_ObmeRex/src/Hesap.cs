@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 /// <summary>Hesaba bağlı giriş ve abonelik.</summary>
 static class Hesap
 {
-    public static string Server = "https://obmerex.example";
+    public static string Server = Environment.GetEnvironmentVariable("OBMEREX_SUNUCU") ?? "https://obmerex.example";
     public const int OfflineDays = 3;
     public static string HealthText = "";
 

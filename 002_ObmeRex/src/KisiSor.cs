@@ -62,7 +62,7 @@ static class Kisi
     /// Keeps the last 10 digits, so "+90 (532) 111 22 33" and "0532 111 22 33" both give
     /// "5321112233". Fewer than 10 digits gives "", meaning unknown.
     /// </summary>
-    static string Tel(string s) { string d = Regex.Replace(s ?? "", @"\D", ""); return d.Length < 10 ? "" : d.Substring(d.Length - 10); }
+    internal static string Tel(string s) { string d = Regex.Replace(s ?? "", @"\D", ""); return d.Length < 10 ? "" : d.Substring(d.Length - 10); }
     // İkisi de doluysa ve farklıysa aynı KİŞİ değildir. Doğum tarihi ad
     // kadar keskin ayırıcı: aynı adlı ama GERÇEK başka insanlar böyle yakalanır.
     static bool DogumFarkli(Customer c, string dogum) { return !string.IsNullOrEmpty(c.birthDate) && !string.IsNullOrEmpty(dogum) && c.birthDate != dogum; }

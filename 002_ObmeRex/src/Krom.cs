@@ -290,7 +290,7 @@ static class Krom
         return found;
     }
 
-    static string Cls(IntPtr h)
+    internal static string Cls(IntPtr h)
     {
         var sb = new StringBuilder(64);
         GetClassName(h, sb, 64);

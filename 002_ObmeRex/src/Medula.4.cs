@@ -94,14 +94,10 @@ internal static partial class Medula
     public static List<string[]> Probe(uint timeoutMs)
     {
         var res = new List<string[]>();
-        var ies = new List<IntPtr>();
-        EnumProc kid = (c, y) => { if (Cls(c) == "Internet Explorer_Server") ies.Add(c); return true; };
-        EnumProc top = (t, x) => { if (IsWindowVisible(t)) EnumChildWindows(t, kid, IntPtr.Zero); return true; };
-        EnumWindows(top, IntPtr.Zero);
-        GC.KeepAlive(kid); GC.KeepAlive(top);   // temsilci toplayıcı tarafından toplanamadan iki çağrı boyunca canlı tutulur
+        var ies = IeWindows(IntPtr.Zero);
 
         uint wm = RegisterWindowMessage("WM_HTML_GETOBJECT");
-        Guid iidDoc = new Guid("626FC520-A41E-11CF-A731-00A0C9082637");
+        Guid iidDoc = IidHtmlDoc;
         Action<IntPtr, string, string, string> note = (h, code, why, more) => {
             string prog = ProcName(h);
             // At most one note is kept per program and code, even when several IE windows of that

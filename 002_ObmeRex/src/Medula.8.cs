@@ -60,7 +60,7 @@ static partial class Medula {
         Bought = ParseDate(g("bought")),
         Next = ParseDate(g("next")),
         Qty = qt,
-        Given = SubstituteIn(tr, map)
+        Given = SubstituteIn(TopRows("<table>" + (string)tr.outerHTML + "</table>")[0], map)
       });
     }
     // More pages are assumed when the box text holds over one number. Any failure is swallowed.

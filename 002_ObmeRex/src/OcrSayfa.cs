@@ -7,7 +7,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using EkranOcr;
+using static EkranOcr;
 
 internal static class OcrSayfa {
     static readonly string[][] Heads = {
@@ -62,7 +62,7 @@ internal static class OcrSayfa {
         if (f.Contains("verilebilece")) return "Verilebileceği Tarih";
         if (f.Contains("receteno")) return "Reçete No";
         if (f == "adi") return "Adı";
-        var best = Heads.Select(x => new yx<string, double>(x[1], Sim(f, x[0]))).OrderByDescending(x => x.s).First();
+        var best = Heads.Select(x => new { c = x[1], s = Sim(f, x[0]) }).OrderByDescending(x => x.s).First();
         // A fold of six letters or fewer must score 0.8, longer ones 0.7. Unmatched text comes
         // back as given, not folded.
         return best.s >= (f.Length <= 6 ? 0.8 : 0.7) ? best.c : t;

@@ -226,6 +226,8 @@ class SetupWizard : Form
                     // otherwise Result holds the UNC at 0 and the host at 1.
                     JoinUnc = f.Result == null ? null : f.Result[0];
                     JoinHost = f.Result == null ? f.BagSonuc.ana : f.Result[1];
+                    // Result[2] is the host IP: kept for Store's name-to-address fallback (IkinciPc.Ulasilan).
+                    if (f.Result != null && Bag.AdresDuzelt(f.Result[2]) != null) System.IO.File.WriteAllText(IkinciPc.AdresDosyasi, Bag.AdresDuzelt(f.Result[2]));
                     // Yes, not OK, tells the caller the wizard ended on the join path; name and
                     // password were never validated on this path.
                     DialogResult = DialogResult.Yes;
