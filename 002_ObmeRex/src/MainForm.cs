@@ -167,6 +167,7 @@ partial class MainForm : Form
             HandleCreated += delegate { MesajSay(); };
             mesajTimer.Start();
         }
+        BagKur();
 
         FormClosing += (s, e) =>
         {
@@ -491,6 +492,7 @@ partial class MainForm : Form
         {
             dlg.DoRecovery = () => KurtarmaAnahtari(dlg);
             dlg.DoOpenLog = () => { try { Process.Start(Log.File_); } catch (Exception ex) { MessageBox.Show(dlg, "Hata günlüğü açılamadı: " + ex.Message, "Hata günlüğü"); } };
+            BagAyarlari(dlg);
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             if (!YazmaIzni()) return;
             dlg.ApplyTo(db.settings);
