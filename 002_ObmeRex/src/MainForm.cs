@@ -49,6 +49,20 @@ partial class MainForm : Form
     partial void BekleyenKur(Panel p);
     partial void GorevlerKur(Panel p);
     partial void GorusKur(Panel p);
+    // Hasta kartına düğme ekleyen ya da açılışta zamanlayıcısını kuran bölümler.
+    partial void ParaKur();
+    partial void MesajKur();
+    partial void MedulaKur();
+    partial void VeriKur();
+    partial void YedekKur();
+    partial void SyncKur();
+    // Veri değişince bölümler kendini yeniler (Yenile).
+    partial void BugunYenile();
+    partial void BekleyenYenile();
+    partial void GorevlerYenile();
+    // Ayarlar penceresinin bölümlere bırakılan düğmeleri.
+    partial void YedekAyarlari(SettingsDialog dlg);
+    partial void MesajAyarlari(SettingsDialog dlg);
 
     public MainForm(Db db, bool startHidden)
     {
@@ -123,6 +137,12 @@ partial class MainForm : Form
         BekleyenKur(alanlar["Bekleyen"]);
         GorevlerKur(alanlar["Görevler"]);
         GorusKur(alanlar["Görüş"]);
+        ParaKur();
+        MesajKur();
+        MedulaKur();
+        VeriKur();
+        YedekKur();
+        SyncKur();
         Sec(db.settings.noStartDash ? "Hastalar" : "Bugün");
         LisansGoster();
 
@@ -296,6 +316,15 @@ partial class MainForm : Form
         CustomerDialog.FamilyList = db.customers.Select(c => (c.group ?? "").Trim()).Where(g => g.Length > 0)
             .Distinct(StringComparer.CurrentCultureIgnoreCase).OrderBy(g => g, StringComparer.CurrentCulture).ToArray();
         Medula.EczaneBarkodlari = new Dictionary<string, string>(db.barcodes);
+    }
+
+    // Veri değişince (eşitleme, içe aktarma) bütün bölümler yeniden doldurulur.
+    internal void Yenile()
+    {
+        HastalarYenile();
+        BugunYenile();
+        BekleyenYenile();
+        GorevlerYenile();
     }
 
     // Süre dolduysa (salt okunur) hiçbir değişiklik yapılmaz.
@@ -493,6 +522,8 @@ partial class MainForm : Form
             dlg.DoRecovery = () => KurtarmaAnahtari(dlg);
             dlg.DoOpenLog = () => { try { Process.Start(Log.File_); } catch (Exception ex) { MessageBox.Show(dlg, "Hata günlüğü açılamadı: " + ex.Message, "Hata günlüğü"); } };
             BagAyarlari(dlg);
+            YedekAyarlari(dlg);
+            MesajAyarlari(dlg);
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             if (!YazmaIzni()) return;
             dlg.ApplyTo(db.settings);
