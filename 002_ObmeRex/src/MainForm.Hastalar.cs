@@ -125,6 +125,21 @@ partial class MainForm
         return acik;
     }
 
+    // Taksitlerin her birinden ödenmemiş kalan: ödemeler en eski taksitten düşer, yani ödenmemiş kısım
+    // (güncel borç kadarı) en son taksitlerde durur. Faiz yok, taksitler borcu değiştirmez.
+    internal List<KeyValuePair<PlanItem, decimal>> TaksitKalanlari(Plan p)
+    {
+        decimal kalan = Math.Max(0, Bakiye(p.customerId));
+        var l = new List<KeyValuePair<PlanItem, decimal>>();
+        foreach (PlanItem i in (p.items ?? new List<PlanItem>()).OrderByDescending(i => i.due))
+        {
+            decimal k = Math.Min(kalan, i.amount);
+            kalan -= k;
+            l.Insert(0, new KeyValuePair<PlanItem, decimal>(i, k));
+        }
+        return l;
+    }
+
     internal void HastalarYenile()
     {
         if (hastaListe == null) return;
