@@ -244,7 +244,7 @@ partial class MainForm
         if (sekmeler.Index == 0) return;
         kartListe.BeginUpdate();
         kartListe.Items.Clear(); kartListe.Columns.Clear();
-        Action<string[]> sutun = a => { foreach (string s in a) kartListe.Columns.Add(s, U.P(s.Length > 6 ? 220 : 130)); };
+        Action<string[]> sutun = a => { foreach (string s in a) kartListe.Columns.Add(s, U.P(kartListe.Columns.Count == 0 ? 280 : 150)); };
         switch (sekmeler.Index)
         {
             case 1:
