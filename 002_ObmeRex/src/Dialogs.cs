@@ -34,7 +34,15 @@ class DialogBase : Form
     /// <summary>
     /// The control spans every column, so it takes a whole row.
     /// </summary>
-    protected void Span(Control c) { grid.Controls.Add(c); grid.SetColumnSpan(c, grid.ColumnCount); }
+    protected void Span(Control c)
+    {
+        // Mono's table layout throws instead of moving a full-width control that would start in a later
+        // column to the next row; an empty cell ends the row first, as Windows leaves it.
+        int col = 0;
+        foreach (Control x in grid.Controls) { int s = Math.Min(grid.GetColumnSpan(x), grid.ColumnCount); col = (col + s > grid.ColumnCount ? s : col + s) % grid.ColumnCount; }
+        if (col != 0) grid.Controls.Add(new Label { Size = Size.Empty, Margin = Padding.Empty });
+        grid.Controls.Add(c); grid.SetColumnSpan(c, grid.ColumnCount);
+    }
     protected void Note(string text)
     {
         // The text wraps at the combined width of all columns.
