@@ -414,12 +414,20 @@ partial class MainForm : Form
             File.Delete(dosya);
         }
         catch (Exception ex) { Log.Error("Kurulum sonrası dosyası", ex); return; }
+        KurulumAdimlari(adimlar);
+    }
+
+    internal void KurulumAdimlari(string[] adimlar)
+    {
         foreach (string adim in adimlar)
         {
             switch (adim)
             {
                 case "kurtarma":
                     KurtarmaAnahtari(this);
+                    break;
+                case "tur":
+                    Tur();
                     break;
                 case "kilavuz":
                     try { Process.Start("https://kilavuz.example/yardim"); db.settings.guideOpened = true; Kaydet(); }
