@@ -316,7 +316,7 @@ partial class MainForm
             var n = new NumericUpDown { Minimum = 2, Maximum = 24, Value = 3, Width = U.P(80) };
             lay.Controls.Add(n);
             lay.Controls.Add(new Label { Text = "İlk taksit günü", AutoSize = true, Margin = new Padding(0, U.P(10), 0, U.P(2)) });
-            var d = new DateTimePicker { Format = DateTimePickerFormat.Long, Value = DateTime.Today.AddMonths(1), Width = U.P(220) };
+            var d = new DateTimePicker { Format = DateTimePickerFormat.Long, Value = DateTime.Today.AddMonths(1), Width = U.P(300) };
             lay.Controls.Add(d);
             lay.Controls.Add(new Label { Text = "Faiz eklenmez, borç toplamı değişmez. Ödemeler her zamanki gibi Tahsilat'tan alınır ve en eski taksitten düşer.", AutoSize = true, MaximumSize = new Size(U.P(360), 0), ForeColor = Color.Gray, Margin = new Padding(0, U.P(10), 0, U.P(10)) });
             var alt = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Width = U.P(360) };
