@@ -12,7 +12,8 @@
 # Example account (in hesaplar.json): user "eczane@example.com", password "1234".
 # Account "durum": "aktif" signs in; "bekliyor" answers kod "bekliyor" (application awaiting
 # approval: set it back to "aktif" and the waiting program opens); "pasif" answers kod "pasif".
-# "degistir": true makes the program ask for a new password after sign-in.
+# "degistir": true makes the program ask for a new password after sign-in. "guncelle": true makes the
+# message poll (Hesap.PollMessages, Ayarlar → Güncellemeleri denetle) report a newer version waiting.
 # Passwords are kept as "tuz" (base64 salt) + "ozet" (base64 PBKDF2-HMAC-SHA256, 100000 rounds,
 # 32 bytes), the same recipe as Hesap.Verifier. A team reply is a message {"kim": "ekip", ...}
 # added to a conversation in "yazismalar" with "okunmamis": true.
@@ -142,7 +143,7 @@ def mesajlar(db, b):
     talks = acc.setdefault("yazismalar", [])
     op = b.get("op")
     if op == "durum":
-        return {"ok": True, "okunmamis": sum(1 for y in talks if y.get("okunmamis")), "toplam": len(talks), "guncelle": False}
+        return {"ok": True, "okunmamis": sum(1 for y in talks if y.get("okunmamis")), "toplam": len(talks), "guncelle": bool(acc.get("guncelle"))}
     if op == "liste":
         return {"ok": True, "liste": talks}
     if op == "okundu":
