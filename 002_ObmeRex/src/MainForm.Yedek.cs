@@ -34,7 +34,7 @@ partial class MainForm
             string yazi;
             try { yazi = YedekAl(); }
             catch (Exception ex) { Log.Error("Yedek", ex); yazi = "Yedek alınamadı: " + ex.Message; }
-            MessageBox.Show(dlg, yazi, "Yedekleme");
+            MessageBox.Show(dlg, yazi, "Yedekleme", MessageBoxButtons.OK, MessageBoxIcon.Information);
         };
         dlg.DoTestBackups = () =>
         {
@@ -50,7 +50,7 @@ partial class MainForm
                 try { if (d.DriveType == DriveType.Removable && d.IsReady) { kok = d.RootDirectory.FullName; break; } }
                 catch { }
             }
-            MessageBox.Show(dlg, kok == null ? "Takılı USB bellek bulunamadı. Belleği takıp yeniden deneyin." : UsbKur(kok), "USB bellek");
+            MessageBox.Show(dlg, kok == null ? "Takılı USB bellek bulunamadı. Belleği takıp yeniden deneyin." : UsbKur(kok), "USB bellek", MessageBoxButtons.OK, MessageBoxIcon.Information);
         };
         dlg.DoHealth = () => SistemDurumuGoster(dlg);
         dlg.DoNotes = () => SurumNotlari(dlg);
@@ -60,7 +60,7 @@ partial class MainForm
             Cursor.Current = Cursors.WaitCursor;
             string yazi = GuncellemeDenetle();
             Cursor.Current = Cursors.Default;
-            MessageBox.Show(dlg, yazi, "Güncellemeler");
+            MessageBox.Show(dlg, yazi, "Güncellemeler", MessageBoxButtons.OK, MessageBoxIcon.Information);
         };
     }
 
