@@ -421,6 +421,9 @@ partial class MainForm : Form
                 case "kurtarma":
                     KurtarmaAnahtari(this);
                     break;
+                case "excel":
+                    ExcelAc();
+                    break;
                 case "kilavuz":
                     try { Process.Start("https://kilavuz.example/yardim"); db.settings.guideOpened = true; Kaydet(); }
                     catch (Exception ex) { Log.Error("Kullanım kılavuzu", ex); }
