@@ -74,7 +74,7 @@ partial class MainForm
             var aktar = U.Btn("Aktar", U.Accent);
             var vazgec = U.Btn("Vazgeç"); vazgec.DialogResult = DialogResult.Cancel;
             alt.Controls.Add(aktar); alt.Controls.Add(vazgec);
-            alt.Controls.Add(new Label { Text = "İlk satır başlıktır. Aynı adla birden çok hasta olan (belirsiz) satırlar atlanır.", AutoSize = true, Margin = new Padding(0, U.P(8), U.P(12), 0) });
+            alt.Controls.Add(new Label { Text = "İlk satır başlıktır. Kim olduğu belirsiz satırlar (aynı adla birden çok hasta ya da tutmayan telefon) atlanır.", AutoSize = true, Margin = new Padding(0, U.P(8), U.P(12), 0) });
             f.Controls.Add(onizleme); f.Controls.Add(ust); f.Controls.Add(alt);
             f.CancelButton = vazgec;
             sayfa.SelectedIndexChanged += delegate
@@ -180,7 +180,7 @@ partial class MainForm
             hatirlatma++;
         }
         string ozet = "Yeni hasta: " + yeniler.Count + "\nKayıtlı hastaya bağlanan: " + bagli.Count + "\nHatırlatma (eklenen / güncellenen): " + hatirlatma
-            + "\nAtlanan (belirsiz) satır: " + atlanan + (atlanan > 0 ? "\n\nAtlanan satırlarda aynı adla birden çok hasta var; onları hastanın kartından elle ekleyin." : "");
+            + "\nAtlanan (belirsiz) satır: " + atlanan + (atlanan > 0 ? "\n\nAtlanan satırlarda kim olduğu kesin değil (aynı adla birden çok hasta ya da tutmayan telefon); onları hastanın kartından elle ekleyin." : "");
         Denetim("Excel'den aktarıldı", ozet.Split('\n').Take(4).Aggregate((a, b) => a + " · " + b));
         Kaydet();
         AyarlariUygula();
