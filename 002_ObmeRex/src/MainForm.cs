@@ -429,6 +429,9 @@ partial class MainForm : Form
                 case "tur":
                     Tur();
                     break;
+                case "excel":
+                    ExcelAc();
+                    break;
                 case "kilavuz":
                     try { Process.Start("https://kilavuz.example/yardim"); db.settings.guideOpened = true; Kaydet(); }
                     catch (Exception ex) { Log.Error("Kullanım kılavuzu", ex); }
