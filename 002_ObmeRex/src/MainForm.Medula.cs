@@ -29,7 +29,8 @@ partial class MainForm
         medulaGeriAl.Click += delegate
         {
             var l = medulaGeriAl.Tag as AutoLog;
-            if (l == null || MessageBox.Show(this, "Medula'dan " + l.time + " tarihinde yapılan kayıt geri alınsın mı?" + (l.customerCreated ? "\n\nO kayıtla açılan hasta kartı da silinir." : ""),
+            if (l == null || MessageBox.Show(this, "Medula'dan " + l.time + " kaydı geri alınsın mı?\n\n" + (l.addedIds ?? new List<string>()).Count + " yeni ilaç silinir, "
+                    + (l.before ?? new List<Reminder>()).Count + " güncellenen ilaç eski haline döner." + (l.customerCreated ? "\n\nO kayıtla açılan hasta kartı da silinir." : ""),
                     "Geri al", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             MedulaGeriAl(l);
         };
