@@ -76,6 +76,8 @@ partial class MainForm
             try
             {
                 Yavas.Run("Medula okuma", () => { pg = Medula.Read(out err, 3000); });
+                // Okunan ilaç listesi tarihine göre renklendirilir (Chrome tabanlı pencerelerde yapılamaz).
+                if (pg != null && !db.settings.medulaColorOff) Yavas.Run("Medula renklendirme", () => Medula.Colorize(DateTime.Today, 3000));
                 if (pg == null && tani)
                 {
                     if (!medulaYetkiUyarildi) yetki = Elevation.BlockedNames(Elevation.Self, Elevation.MedulaHosts(), Elevation.IsHigher);
