@@ -95,7 +95,7 @@ partial class MainForm
     {
         var k = new CardPanel { Size = new Size(U.P(420), U.P(250)), Margin = new Padding(U.P(6)), Padding = new Padding(U.P(12)) };
         var lv = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HeaderStyle = ColumnHeaderStyle.None, MultiSelect = false, HideSelection = false, Tag = baslik };
-        lv.Columns.Add("", U.P(250)); lv.Columns.Add("", U.P(140));
+        lv.Columns.Add("", U.P(215)); lv.Columns.Add("", U.P(175));
         lv.DoubleClick += delegate { if (lv.SelectedItems.Count == 1) PanoAc(lv.SelectedItems[0]); };
         lv.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter && lv.SelectedItems.Count == 1) PanoAc(lv.SelectedItems[0]); };
         lv.ContextMenuStrip = panoMenu;
@@ -433,7 +433,8 @@ partial class MainForm
             sag.Controls.Add(U.Lbl("Hatırlatma zamanı (isteğe bağlı)")); sag.Controls.Add(zaman);
             var dugmeler = new FlowLayoutPanel { AutoSize = true };
             var kaydet = U.Btn("Kaydet", U.Accent); var yeni = U.Btn("➕ Yeni not"); var sil = U.Btn("🗑 Sil");
-            dugmeler.Controls.Add(kaydet); dugmeler.Controls.Add(yeni); dugmeler.Controls.Add(sil);
+            var kapat = U.Btn("Kapat"); kapat.DialogResult = DialogResult.Cancel; f.CancelButton = kapat;
+            dugmeler.Controls.Add(kaydet); dugmeler.Controls.Add(yeni); dugmeler.Controls.Add(sil); dugmeler.Controls.Add(kapat);
             sag.Controls.Add(dugmeler);
             f.Controls.Add(sag); f.Controls.Add(lv);
             Note secili_ = null;
