@@ -28,7 +28,8 @@ partial class MainForm
         var uzak = U.Btn("📞 Arayalım mı"); uzak.Click += delegate { UzaklariAc(); };
         var not = U.Btn("📝 Not defteri"); not.Click += delegate { NotlariAc(); };
         var miad = U.Btn("⏳ Miad takibi"); miad.Click += delegate { MiadAc(); };
-        ust.Controls.AddRange(new Control[] { panoBaslik, hat, uzak, not, miad });
+        var medula = U.Btn("⬇ Medula'dan al"); medula.Click += delegate { MedulaAl(); };
+        ust.Controls.AddRange(new Control[] { panoBaslik, hat, uzak, not, miad, medula });
         pano = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = true, Padding = new Padding(U.P(8)) };
         p.Controls.Add(pano); p.Controls.Add(ust);
 
