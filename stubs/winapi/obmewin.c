@@ -16,7 +16,10 @@
  *    the file and its folder to disk);
  *  - OpenProcess / OpenProcessToken / GetTokenInformation(TokenElevation) / CloseHandle answer for a
  *    real process: it can be opened while it exists, and it counts as elevated when it runs as root;
- *  - SetThreadExecutionState keeps the calling thread's state and returns the previous one.
+ *  - SetThreadExecutionState keeps the calling thread's state and returns the previous one;
+ *  - GetLastInputInfo: no keyboard or mouse input reaches the program through this desktop, so the
+ *    last input is the moment the library was loaded, in the milliseconds of Mono's Environment.TickCount
+ *    (CLOCK_MONOTONIC), and the idle time grows from there.
  *
  * Strings: CharSet.Unicode arrives as UTF-16 (2-byte units) from Mono's marshaller. Paths given to
  * MoveFileEx are taken as Mono takes them: with MONO_IOMAP set, '\' becomes '/' and a drive letter
@@ -36,6 +39,7 @@
 #include <sys/stat.h>
 #include <sys/types.h>
 #include <signal.h>
+#include <time.h>
 #include <unistd.h>
 
 typedef int32_t BOOL;
@@ -137,6 +141,25 @@ EXPORT BOOL PrintWindow(HWND h, intptr_t dc, UINT flags) { (void)h; (void)dc; (v
 
 /* Nothing on X11 scales the program's drawing, so it is DPI aware already. */
 EXPORT BOOL SetProcessDPIAware(void) { return TRUE; }
+
+typedef struct { UINT cbSize; DWORD dwTime; } LASTINPUTINFO;
+static DWORD loadTick;
+
+static DWORD tickNow(void)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_MONOTONIC, &t);
+    return (DWORD)((uint64_t)t.tv_sec * 1000 + t.tv_nsec / 1000000);
+}
+
+__attribute__((constructor)) static void loaded(void) { loadTick = tickNow(); }
+
+EXPORT BOOL GetLastInputInfo(LASTINPUTINFO *l)
+{
+    if (!l || l->cbSize != sizeof *l) return FALSE;
+    l->dwTime = loadTick;
+    return TRUE;
+}
 
 /* One id per name for the life of the process, as Windows' session-wide atom table gives. */
 static pthread_mutex_t msgLock = PTHREAD_MUTEX_INITIALIZER;
