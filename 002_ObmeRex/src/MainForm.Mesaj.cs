@@ -263,7 +263,7 @@ partial class MainForm
             otoAcilan = null;
             if (!WaMasaustu.Onde())
             {
-                Log.Info("Otomatik WhatsApp: öndeki pencere WhatsApp değil (WhatsApp Masaüstü açık mı?); gönderilmedi, bugünkü " + (otoSira.Count + 1) + " mesaj bekletildi");
+                Log.Info("Otomatik WhatsApp: öndeki pencere WhatsApp değil (WhatsApp Masaüstü açık mı?); bugünkü " + (otoSira.Count + 1) + " mesaj gönderilmedi");
                 otoSira = null;
                 return;
             }
@@ -281,7 +281,8 @@ partial class MainForm
         // Bu arada öbür bilgisayar göndermiş olabilir (eşitleme).
         if (db.autoSent.Contains(n.Anahtar)) { OtoSonra(1); return; }
         try { Process.Start("whatsapp://send?phone=" + WaTelefon(n.Hasta) + "&text=" + Uri.EscapeDataString(MesajMetni(n.Hasta, n.Konu, n.Ayrinti))); }
-        catch (Exception ex) { Log.Error("Otomatik WhatsApp: WhatsApp açılamadı", ex); otoSira = null; return; }
+        // Açılamadıysa da aşağıda öndeki pencereye bakılır: WhatsApp değilse gönderim orada durur.
+        catch (Exception ex) { Log.Error("Otomatik WhatsApp: bağlantı açılamadı", ex); }
         otoAcilan = n;
         OtoSonra(5);
     }
