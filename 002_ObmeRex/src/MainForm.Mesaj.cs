@@ -33,6 +33,16 @@ partial class MainForm
         }
         wa.Click += delegate { if (secili != null) menu.Show(wa, 0, wa.Height); };
         kartDugmeleri.Controls.Add(wa);
+        // Bugün panosunun satırları: konu, satırın neyle ilgili olduğu.
+        panoMenu.Items.Add("💬 WhatsApp", null, delegate
+        {
+            var c = panoSatir == null ? null : db.customers.FirstOrDefault(x => x.id == panoSatir.Name);
+            if (c == null) return;
+            var r = panoSatir.Tag as Reminder; var p = panoSatir.Tag as Pending;
+            string konu = r != null ? "ilaç" : p != null ? (p.kind == "emanet" ? "emanet" : "sipariş")
+                : panoSatir.Tag != null ? "takip" : panoSatir.SubItems[1].Text.Contains("aksit") ? "taksit" : "söz";
+            WhatsAppAc(c, konu, r != null ? r.drug : p != null ? p.drug : MesajAyrintisi(c, konu));
+        });
 
         // Demoda WhatsApp gönderilmez.
         if (AppInfo.Demo) return;
@@ -243,7 +253,7 @@ partial class MainForm
         string gun = simdi.ToString("yyyy-MM-dd");
         TimeSpan saat;
         if (s.autoWaLastRun == gun || !TimeSpan.TryParse(s.autoWaTime ?? "10:00", out saat) || simdi.TimeOfDay < saat) return;
-        if (WaMasaustu.BostaSn() < (s.waIdleSec ?? 15)) return;
+        if (BostaMs() / 1000 < (s.waIdleSec ?? 15)) return;
         otoSira = OtomatikSecim(simdi);
         s.autoWaLastRun = gun;
         Log.Info("Otomatik WhatsApp: bugün " + otoSira.Count + " mesaj seçildi");
@@ -275,7 +285,7 @@ partial class MainForm
             return;
         }
         if (otoSira.Count == 0) { otoSira = null; Log.Info("Otomatik WhatsApp: bugünkü gönderim bitti"); return; }
-        if (WaMasaustu.BostaSn() < (s.waIdleSec ?? 15)) { OtoSonra(5); return; }
+        if (BostaMs() / 1000 < (s.waIdleSec ?? 15)) { OtoSonra(5); return; }
         var n = otoSira[0];
         otoSira.RemoveAt(0);
         // Bu arada öbür bilgisayar göndermiş olabilir (eşitleme).
@@ -293,13 +303,10 @@ partial class MainForm
         otoAdimTimer.Start();
     }
 
-    // WhatsApp Masaüstü'nün öndeki pencere olup olmadığı ve kullanıcının boşta geçen süresi.
+    // WhatsApp Masaüstü öndeki pencere mi?
     static class WaMasaustu
     {
         [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
-        [DllImport("user32.dll")] static extern int GetWindowThreadProcessId(IntPtr h, out int pid);
-        [DllImport("user32.dll")] static extern bool GetLastInputInfo(ref LASTINPUTINFO l);
-        struct LASTINPUTINFO { public uint cbSize; public uint dwTime; }
 
         public static bool Onde()
         {
@@ -310,13 +317,6 @@ partial class MainForm
             if (pid == 0) return false;
             try { string ad = Process.GetProcessById(pid).ProcessName.ToLowerInvariant(); return ad == "whatsapp" || ad == "whatsapp.root"; }
             catch { return false; }
-        }
-
-        public static int BostaSn()
-        {
-            var l = new LASTINPUTINFO { cbSize = 8 };
-            if (!GetLastInputInfo(ref l)) return 0;
-            return (int)(unchecked((uint)Environment.TickCount - l.dwTime) / 1000);
         }
     }
 }
