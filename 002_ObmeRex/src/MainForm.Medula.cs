@@ -45,6 +45,7 @@ partial class MainForm
         medulaTimer = new Timer { Interval = 2000 };
         medulaTimer.Tick += delegate { MedulaTur(); };
         medulaTimer.Start();
+        ReceteKur();
         Log.Info("Medula okuma başladı" + (Local.Medula ? "" : " (bu bilgisayarda kapalı)"));
     }
 
