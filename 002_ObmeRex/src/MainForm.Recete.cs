@@ -178,7 +178,7 @@ partial class MainForm
             var lay = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Padding = new Padding(U.P(16)) };
             lay.Controls.Add(new Label { Text = HatirlatNotu(rx, DateTime.Today), AutoSize = true, MaximumSize = new Size(U.P(420), 0), Margin = new Padding(0, 0, 0, U.P(10)) });
             var satir = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-            var gun = new DateTimePicker { Format = DateTimePickerFormat.Long, Value = oneri.Date, Width = U.P(220) };
+            var gun = new DateTimePicker { Format = DateTimePickerFormat.Long, Value = oneri.Date, Width = U.P(280) };
             var saat = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true, Value = oneri, Width = U.P(80) };
             var bir = U.Btn("+1 gün"); bir.Click += delegate { gun.Value = DateTime.Today.AddDays(1); };
             var iki = U.Btn("+2 gün"); iki.Click += delegate { gun.Value = DateTime.Today.AddDays(2); };
