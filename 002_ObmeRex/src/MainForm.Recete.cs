@@ -219,17 +219,11 @@ partial class MainForm
             + "\nGünü gelmeyen ilaçlar: " + string.Join(", ", GunuGelmeyenler(rx, bugun));
     }
 
-    // Hatırlatma bir not olur (remindAt): Bugün panosu ve bildirimi gösterir. Hasta kesin bulunursa nota bağlanır.
+    // Hatırlatma bir not olur (remindAt, NotKaydet): Bugün panosu ve bildirimi gösterir. Hasta kesin bulunursa nota bağlanır.
     internal Note HatirlatKaydet(Medula.Rx rx, DateTime zaman)
     {
-        string simdi = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         var c = Kisi.Esle(db.customers, rx.Owner, rx.Tc, "", "").Kesin;
-        var n = new Note { id = U.NewId(), text = HatirlatNotu(rx, DateTime.Today), created = simdi, updated = simdi, remindAt = zaman.ToString("yyyy-MM-ddTHH:mm"), customerId = c != null ? c.id : null };
-        db.notes.Add(n);
-        Denetim("Reçete hatırlatması", U.TitleName(rx.Owner) + " · " + zaman.ToString("dd.MM.yyyy HH:mm"));
-        Kaydet();
-        BugunYenile();
-        return n;
+        return NotKaydet(null, HatirlatNotu(rx, DateTime.Today), c != null ? c.id : null, zaman);
     }
 
     // ---------- sepet, eksik listesi ----------
