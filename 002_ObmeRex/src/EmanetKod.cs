@@ -8,4 +8,5 @@ public class EmanetKod
     public string seri { get; set; }
     public string skt { get; set; }           // son kullanma, yyyy-MM-dd ya da ""
     public string parti { get; set; }
+    public string pendingId { get; set; }     // verildiği bekleyen ilaç (hasta kartında gösterilir)
 }
