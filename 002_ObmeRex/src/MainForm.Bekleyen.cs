@@ -46,7 +46,10 @@ partial class MainForm
         bekleyenListe.DoubleClick += delegate { var x = SeciliBekleyen(); if (x != null) HastaAc(x.customerId); };
         var orta = new Panel { Dock = DockStyle.Fill, Padding = new Padding(U.P(12), 0, U.P(12), U.P(12)) };
         orta.Controls.Add(bekleyenListe);
-        p.Controls.Add(orta); p.Controls.Add(ust);
+        // Altta depodan sipariş edilecek eksikler (reçete ekranındaki sepetten).
+        var eksik = EksikListesi();
+        eksik.Dock = DockStyle.Bottom; eksik.Height = U.P(220); eksik.Padding = new Padding(U.P(12), 0, U.P(12), U.P(12));
+        p.Controls.Add(orta); p.Controls.Add(eksik); p.Controls.Add(ust);
 
         // Hasta kartından: açık hastaya türü seçilerek bekleyen ilaç.
         var kartEkle = U.Btn("📦 Bekleyen ilaç ekle");
@@ -75,6 +78,7 @@ partial class MainForm
 
     partial void BekleyenYenile()
     {
+        EksikYenile();
         if (bekleyenListe == null) return;
         string tur = bekleyenTur.SelectedIndex > 0 ? BekleyenTurleri[bekleyenTur.SelectedIndex - 1] : null;
         var adlar = db.customers.ToDictionary(c => c.id, c => c.name);
