@@ -44,7 +44,7 @@ partial class MainForm
         if (yeniKonu) YeniTalep();
     }
 
-    void YeniTalep()
+    internal void YeniTalep()
     {
         string iletisim = !string.IsNullOrWhiteSpace(db.settings.phone) ? db.settings.phone : (Hesap.Session != null ? Hesap.Session.user : "");
         string no = null;
