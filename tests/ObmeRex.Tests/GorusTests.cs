@@ -31,11 +31,11 @@ public class GorusTests : IDisposable
         using (var f = Ana())
         {
             string hata;
-            Assert.Equal("42", f.TalepGonder("destek", "AYŞE KAYA (+90 532 123 4567) ilaç listesini göremiyor", "0212 000 00 00", out hata));
+            Assert.Equal("42", f.TalepGonder("destek", "AYŞE KAYA (+90 532 123 4567, TC 12345678901) ilaç listesini göremiyor", "0212 000 00 00", out hata));
             Assert.Null(hata);
             var b = sent.Single();
             Assert.Equal("destek", b["tur"]);
-            Assert.Equal("*** (***) ilaç listesini göremiyor", b["metin"]);
+            Assert.Equal("*** (***, TC ***) ilaç listesini göremiyor", b["metin"]);
             Assert.Equal("0212 000 00 00", b["iletisim"]);
         }
     }
