@@ -64,7 +64,7 @@ partial class MainForm
     {
         try
         {
-            if (Store.SyncFromDisk(db)) { AyarlariUygula(); Baslik(); }
+            SyncSonrasi(Store.SyncFromDisk(db));
         }
         catch (Exception ex) { Log.Error("Bağlantıyla gelen veri", ex); }
         BagSonYaz();
