@@ -96,7 +96,7 @@ partial class MainForm
     }
 
     // Farklı anahtarla şifreli dosyayı o bilgisayarın şifresiyle birleştirir; şifre yanlışsa false.
-    internal bool SifreyleKatil(string file, string pw)
+    bool SifreyleKatil(string file, string pw)
     {
         try { Store.JoinPeer(db, file, pw); return true; }
         catch (System.Security.Cryptography.CryptographicException) { return false; }
