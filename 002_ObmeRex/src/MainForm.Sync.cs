@@ -59,7 +59,7 @@ partial class MainForm
 
     // Her eşitlemeden sonra: farklı şifreli bilgisayar varsa şifresi sorulur; veri değiştiyse iki bilgisayarda
     // ayrı ayrı eklenmiş Medula hatırlatmaları birleşir, aynı TC'li kartlar bildirilir, bölümler yenilenir.
-    internal void SyncSonrasi(bool degisti)
+    void SyncSonrasi(bool degisti)
     {
         if (SifreSor()) degisti = true;
         if (!degisti) return;
