@@ -15,11 +15,13 @@ public class TurTests : IDisposable
     static List<string> Calistir(MainForm f, params string[] adimlar)
     {
         var gorulen = new List<string>();
+        // Önceki testlerden kalan ya da saat yanı balonu pencereleri sayılmaz.
+        var onceki = Application.OpenForms.Cast<Form>().ToList();
         using (var t = new Timer { Interval = 100 })
         {
             t.Tick += delegate
             {
-                var top = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x != f);
+                var top = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x != f && !onceki.Contains(x) && !x.GetType().Name.Contains("Balloon"));
                 if (top == null || top.Disposing || top.IsDisposed) return;
                 if (top.Text == "Tanıtım turu")
                 {
