@@ -277,8 +277,8 @@ class SetupWizard : Form
         // Bu bilgisayarda özellikler
         F(pm).Controls.Add(new Label { Text = "Bu bilgisayarda çalışsın", Font = new Font(U.FontName, 9.5f, FontStyle.Bold),
             AutoSize = true, Margin = new Padding(0, U.P(10), 0, U.P(2)) });
-        cMedula = Check(pm, "Medula'dan raporlu ilaçları otomatik kaydet", true);
-        cCard = Check(pm, "Otomasyonda hasta açılınca uyarı kartı göster", true);
+        cMedula = Check(pm, "Medula'dan raporlu ilaçları otomatik kaydet", Local.Medula);
+        cCard = Check(pm, "Otomasyonda hasta açılınca uyarı kartı göster", Local.Card);
         cWa = Check(pm, "Otomatik WhatsApp gönderimine izin ver (ayarlardan ayrıca açılır)", false);
 
         // 5 Başlarken
