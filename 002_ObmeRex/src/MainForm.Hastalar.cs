@@ -294,6 +294,7 @@ partial class MainForm
         if (secili == null || kartListe.SelectedItems.Count != 1) return;
         var r = kartListe.SelectedItems[0].Tag as Reminder;
         if (r != null) HatirlatmaDuzenle(secili, r);
+        else if (kartListe.SelectedItems[0].Tag is Pending) Sec("Bekleyen");
     }
 
     void SatirSil()

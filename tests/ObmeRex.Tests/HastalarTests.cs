@@ -46,7 +46,7 @@ public class HastalarTests : IDisposable
             var a = db.customers[0];
             f.HastaSil(a);
             Assert.DoesNotContain(a, db.customers);
-            Assert.Empty(db.tx.Where(t => t.customerId == "a"));
+            Assert.DoesNotContain(db.tx, t => t.customerId == "a");
             Assert.Empty(db.reminders); Assert.Empty(db.sozler); Assert.Empty(db.plans);
             f.GeriAl(db.trash.Single());
             Assert.Contains(a, db.customers);
