@@ -350,7 +350,8 @@ class CallDialog : DialogBase
         // A reason not in the list falls back to "diğer".
         cReason.SelectedItem = cReason.Items.Contains(reason) ? reason : "diğer";
         cResult = Field("Sonuç", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList });
-        cResult.Items.AddRange(new object[] { "Ulaşıldı", "Ulaşılamadı", "Gelecek", "Mesaj gönderildi", "Not" });
+        // Uzak.Liste'nin okuduğu takip sonuçları da seçilebilir.
+        cResult.Items.AddRange(new object[] { "Ulaşıldı", "Ulaşılamadı", "Gelecek", "Mesaj gönderildi", "Not", Uzak.Birak, Uzak.Donus });
         cResult.SelectedIndex = 0;
         tNote = Field("Not (ör. \"Cuma gelecek\", \"Kızı alacak\")", new TextBox { Multiline = true, Height = U.P(60) });
         AddButtons("Kaydet");

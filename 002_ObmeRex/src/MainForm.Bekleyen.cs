@@ -66,7 +66,6 @@ partial class MainForm
         bekleyenTimer = new Timer { Interval = 30000 };
         bekleyenTimer.Tick += delegate { BekleyenAlarm(DateTime.Now); };
         bekleyenTimer.Start();
-        Load += delegate { tray.BalloonTipClicked += delegate { if (tray.Tag as string == "bekleyen") { ShowFromTray(); if (!gizli) Sec("Bekleyen"); } }; };
         FormClosed += delegate { bekleyenTimer.Stop(); };
         BekleyenYenile();
     }
@@ -206,7 +205,7 @@ partial class MainForm
             if (!DateTime.TryParse(x.notifyAt, out t) || t > simdi) continue;
             x.notified = true;
             var c = db.customers.FirstOrDefault(m => m.id == x.customerId);
-            Bildir("📦 Bekleyen ilaç", (c != null ? c.name + " · " : "") + TurAdi(x.kind) + " · " + x.drug, ToolTipIcon.Info, "bekleyen");
+            Bildir("📦 Bekleyen ilaç", (c != null ? c.name + " · " : "") + TurAdi(x.kind) + " · " + x.drug, ToolTipIcon.Info, "Bekleyen");
             n++;
         }
         if (n > 0) Kaydet();

@@ -48,7 +48,6 @@ partial class MainForm
         gorevTimer = new Timer { Interval = 60000 };
         gorevTimer.Tick += delegate { GorevBildir(DateTime.Now); };
         gorevTimer.Start();
-        Load += delegate { tray.BalloonTipClicked += delegate { if (tray.Tag as string == "gorevler") { ShowFromTray(); if (!gizli) Sec("Görevler"); } }; };
         FormClosed += delegate { gorevTimer.Stop(); };
         GorevlerYenile();
     }
@@ -143,7 +142,7 @@ partial class MainForm
     {
         var l = Gorevler.Bildirilecek(db, simdi, gorevBildirilen);
         foreach (Gorev g in l)
-            Bildir("☑ Görev zamanı", g.ad + " (" + Gorevler.SaatDuzelt(g.saat) + ")", ToolTipIcon.Info, "gorevler");
+            Bildir("☑ Görev zamanı", g.ad + " (" + Gorevler.SaatDuzelt(g.saat) + ")", ToolTipIcon.Info, "Görevler");
         if (l.Count > 0) GorevlerYenile();
         return l;
     }

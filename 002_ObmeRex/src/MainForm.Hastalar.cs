@@ -529,14 +529,11 @@ partial class MainForm
 
     // ---------- arama kaydı ----------
 
-    // Takip edilen hastada (uzak listesinde) "Takip etme" / "Yeniden takip" de seçilebilir.
     internal void AramaKaydet(Customer c, string konu)
     {
         if (!YazmaIzni()) return;
         using (var dlg = new CallDialog(konu))
         {
-            var sonuc = dlg.Controls.Cast<Control>().SelectMany(x => x.Controls.Cast<Control>()).SelectMany(x => x.Controls.Cast<Control>()).OfType<ComboBox>().ElementAtOrDefault(1);
-            if (sonuc != null) sonuc.Items.AddRange(new object[] { Uzak.Birak, Uzak.Donus });
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             AramaEkle(c, dlg.Reason, dlg.Result, dlg.NoteText);
         }

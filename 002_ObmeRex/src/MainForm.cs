@@ -154,8 +154,9 @@ partial class MainForm : Form
         tray.DoubleClick += delegate { ShowFromTray(); };
         tray.BalloonTipClicked += delegate
         {
-            // Özet bildirimin ayrıntısı Bugün panosunda.
-            if (tray.Tag as string == "ozet") { ShowFromTray(); if (!gizli) Sec("Bugün"); }
+            // Özet bildirimin ayrıntısı Bugün panosunda; bir bölümün adını taşıyan bildirim o bölümü açar.
+            string ad = tray.Tag as string == "ozet" ? "Bugün" : tray.Tag as string;
+            if (ad != null && alanlar.ContainsKey(ad)) { ShowFromTray(); if (!gizli) Sec(ad); }
         };
 
         acilisTimer = new Timer { Interval = Acilis.SureMs };
