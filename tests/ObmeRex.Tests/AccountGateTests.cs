@@ -42,7 +42,8 @@ public class AccountGateTests
         {
             timer.Tick += delegate
             {
-                var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+                // A tray balloon (Mono shows it as a form) is not one of the run's windows.
+                var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name != "BalloonWindow");
                 if (top == null) return;
                 if (clock.Elapsed.TotalSeconds > 30) { top.BeginInvoke((Action)(() => top.DialogResult = DialogResult.Cancel)); return; }
                 if (i < steps.Length && steps[i](top)) i++;
