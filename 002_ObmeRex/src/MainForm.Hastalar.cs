@@ -541,7 +541,7 @@ partial class MainForm
 
     internal void AramaEkle(Customer c, string konu, string sonuc, string not)
     {
-        db.calls.Add(new CallLog { id = U.NewId(), customerId = c.id, time = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), reason = konu, result = sonuc, note = not });
+        db.calls.Add(new CallLog { id = U.NewId(), customerId = c.id, time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), reason = konu, result = sonuc, note = not });
         Denetim("Arama kaydedildi", c.name + " · " + konu + " · " + sonuc);
         Kaydet();
         HastalarYenile();

@@ -125,7 +125,6 @@ public class BugunTests : IDisposable
             f.AramaEkle(db.customers[0], "takip", Uzak.Birak, "");
             Assert.Empty(Uzak.Liste(db, Bugun, 7, false));
             Assert.Single(Uzak.Liste(db, Bugun, 7, true));
-            db.calls[0].time = G(0) + " 00:00";   // yeniden takip daha sonra
             f.AramaEkle(db.customers[0], "takip", Uzak.Donus, "");
             Assert.Single(Uzak.Liste(db, Bugun, 7, false));
         }
