@@ -13,21 +13,32 @@ static class Welcome
     static Form pencere;     // gösterilmiş karşılama penceresi
     static Label yazi;
     static string metin = "Hoş geldiniz";
+    static int kusak;        // son Begin'in sırası: önceki Begin'lerin pencereleri açık kalmaz
 
     public static void Begin(Rectangle near)
     {
+        int k;
         lock (kilit)
         {
             if (istenen) return;
             istenen = true;
             metin = "Hoş geldiniz";
+            k = ++kusak;
         }
-        var t = new Thread(() => Calistir(near)) { IsBackground = true, Name = "karsilama" };
+        var t = new Thread(() => Calistir(near, k)) { IsBackground = true, Name = "karsilama" };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
     }
 
-    static void Calistir(Rectangle near)
+    // Mono'da (libgdiplus) iki karşılama penceresi aynı anda kurulup kapanırken çöker: yenisi, bir
+    // öncekinin iş parçacığı bitince kurulur.
+    static readonly object sira = new object();
+    static void Calistir(Rectangle near, int k)
+    {
+        lock (sira) Kur(near, k);
+    }
+
+    static void Kur(Rectangle near, int k)
     {
         try
         {
@@ -50,17 +61,22 @@ static class Welcome
             // Verilen alanın, yoksa ekranın ortası.
             Rectangle alan = near.IsEmpty ? Screen.PrimaryScreen.WorkingArea : near;
             f.Location = new Point(alan.Left + (alan.Width - f.Width) / 2, alan.Top + (alan.Height - f.Height) / 2);
+            // End pencere gösterilmeden, gösterilirken ya da sonra gelse de (ya da bu pencere başka bir
+            // Begin'den kaldıysa) pencere bir sonraki tıkta kapanır; Mono'da Shown içindeki Close işlemez.
+            var saat = new System.Windows.Forms.Timer { Interval = 100 };
+            saat.Tick += delegate { lock (kilit) if (!istenen || k != kusak) f.Close(); };
+            saat.Start();
             f.Shown += delegate
             {
                 lock (kilit)
                 {
-                    // Gösterilmeden End geldiyse hemen kapanır.
-                    if (!istenen) { f.Close(); return; }
+                    if (!istenen || k != kusak) return;
                     pencere = f; yazi = l;
                     l.Text = metin;
                 }
             };
             Application.Run(f);
+            saat.Dispose();
             f.Dispose();
             // Mono'da kapanan pencere ancak bekleyen işler işlenince ekrandan kalkar.
             Application.DoEvents();

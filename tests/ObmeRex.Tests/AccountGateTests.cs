@@ -97,6 +97,19 @@ public class AccountGateTests
         Assert.Equal(Right, gate.AccountPw);
     }
 
+    // A Begin again right after End (the next sign-in try) must not leave the first welcome window open.
+    [Fact]
+    public void WelcomeEndClosesEveryWindowBeginOpened()
+    {
+        Welcome.Begin(System.Drawing.Rectangle.Empty);
+        Welcome.End(false);
+        Welcome.Begin(System.Drawing.Rectangle.Empty);
+        System.Threading.Thread.Sleep(1500);
+        Welcome.End(false);
+        System.Threading.Thread.Sleep(1500);
+        Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => All(f).Any(c => c.Text == "ObmeRex açılıyor…"));
+    }
+
     [Fact]
     public void NoNetworkWithinGraceStillOpens()
     {
