@@ -62,9 +62,10 @@ static class Welcome
             Rectangle alan = near.IsEmpty ? Screen.PrimaryScreen.WorkingArea : near;
             f.Location = new Point(alan.Left + (alan.Width - f.Width) / 2, alan.Top + (alan.Height - f.Height) / 2);
             // End pencere gösterilmeden, gösterilirken ya da sonra gelse de (ya da bu pencere başka bir
-            // Begin'den kaldıysa) pencere bir sonraki tıkta kapanır; Mono'da Shown içindeki Close işlemez.
+            // Begin'den kaldıysa) pencere bir sonraki tıkta kapanır. Mono, başka bir pencere (giriş
+            // penceresi) etkinken Close'u yok sayar; bu yüzden pencere kendi iş parçacığında Dispose edilir.
             var saat = new System.Windows.Forms.Timer { Interval = 100 };
-            saat.Tick += delegate { lock (kilit) if (!istenen || k != kusak) f.Close(); };
+            saat.Tick += delegate { lock (kilit) if (!istenen || k != kusak) f.Dispose(); };
             saat.Start();
             f.Shown += delegate
             {
@@ -106,7 +107,7 @@ static class Welcome
             istenen = false;
             if (pencere == null) return;
             var f = pencere; pencere = null; yazi = null;
-            try { f.BeginInvoke((Action)f.Close); } catch { }
+            try { f.BeginInvoke((Action)f.Dispose); } catch { }
         }
     }
 }

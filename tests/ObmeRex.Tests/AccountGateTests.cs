@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 
@@ -108,6 +109,41 @@ public class AccountGateTests
         Welcome.End(false);
         System.Threading.Thread.Sleep(1500);
         Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => All(f).Any(c => c.Text == "ObmeRex açılıyor…"));
+    }
+
+    [DllImport("libX11")] static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11")] static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+    [DllImport("libX11")] static extern int XFlush(IntPtr display);
+
+    // The sign-in dialog has the input focus (as a window manager gives it; Mono then ignores the
+    // close of other forms): End must still take the welcome window away.
+    [Fact]
+    public void WelcomeEndClosesWindowWhileAModalDialogIsActive()
+    {
+        Form active = null;
+        bool open = true;
+        var dialog = new Form { Text = "Giriş" };
+        using (var timer = new Timer { Interval = 200 })
+        {
+            int tick = 0;
+            timer.Tick += delegate
+            {
+                tick++;
+                if (tick == 1) { var x = XOpenDisplay(IntPtr.Zero); XSetInputFocus(x, dialog.Handle, 1, IntPtr.Zero); XFlush(x); }
+                if (tick == 3) Welcome.Begin(System.Drawing.Rectangle.Empty);
+                if (tick == 10) { active = Form.ActiveForm; Welcome.End(false); }
+                if (tick == 20)
+                {
+                    open = Application.OpenForms.Cast<Form>().Any(f => All(f).Any(c => c.Text == "ObmeRex açılıyor…"));
+                    timer.Stop();
+                    dialog.Close();
+                }
+            };
+            dialog.Shown += delegate { timer.Start(); };
+            dialog.ShowDialog();
+        }
+        Assert.Same(dialog, active);
+        Assert.False(open);
     }
 
     [Fact]
