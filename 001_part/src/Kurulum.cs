@@ -226,10 +226,10 @@ partial class Kurulum : Form
             // Paket içinde ObmeRex.exe varsa onunla kur; değilse gömülü varsayılanla.
             string yaninda = YanindakiProgram(here);
             // Comparing full paths stops the exe from being copied onto itself when the installer
-            // runs from the target folder.
+            // runs from the target folder; that exe is then kept as it is.
             if (yaninda != null && !string.Equals(System.IO.Path.GetFullPath(yaninda), System.IO.Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase) && !string.Equals(System.IO.Path.GetFullPath(yaninda), System.IO.Path.GetFullPath(exeEski), StringComparison.OrdinalIgnoreCase))
             { File.Copy(yaninda, exe, true); File.SetLastWriteTimeUtc(exe, File.GetLastWriteTimeUtc(yaninda)); }
-            else { using (Stream kaynak = Res("ObmeRex.exe")) using (FileStream cikti = File.Create(exe)) kaynak.CopyTo(cikti); }
+            else if (yaninda == null) { using (Stream kaynak = Res("ObmeRex.exe")) using (FileStream cikti = File.Create(exe)) kaynak.CopyTo(cikti); }
             // Eski Veresiye Defteri sürümündeki exe adı kalmışsa kaldır
             if (BizimExe(exeEski)) { try { File.Delete(exeEski); } catch { } }
             string ico = System.IO.Path.Combine(sistem, "obmerex.ico");
