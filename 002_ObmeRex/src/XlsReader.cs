@@ -158,10 +158,10 @@ static class XlsReader
         // length. Both are skipped after the text so p lands on the next field.
         if (ext) { run = BitConverter.ToUInt16(d, p); p += 2; }
         if (rich) { ext2 = BitConverter.ToInt32(d, p); p += 4; }
-        // Flag bit 0 selects UTF-16; otherwise one byte per character, decoded with code page
-        // 1254.
+        // Flag bit 0 selects UTF-16; otherwise one byte per character, the low byte of UTF-16
+        // (Latin-1), as the shared-string path reads it.
         string s = high ? Encoding.Unicode.GetString(d, p, Math.Min(cch * 2, d.Length - p))
-                        : Encoding.GetEncoding(1254).GetString(d, p, Math.Min(cch, d.Length - p));
+                        : Encoding.GetEncoding(28591).GetString(d, p, Math.Min(cch, d.Length - p));
         p += high ? cch * 2 : cch;
         p += run * 4 + ext2;
         return s;
@@ -481,7 +481,7 @@ static class XlsReader
         if (b.Length >= 2 && b[0] == 0xFF && b[1] == 0xFE) txt = Encoding.Unicode.GetString(b, 2, b.Length - 2);
         else
         {
-            txt = Encoding.UTF8.GetString(b);
+            txt = Encoding.UTF8.GetString(b).TrimStart('\uFEFF');
             // A replacement character after UTF-8 decoding means the bytes were not valid UTF-8,
             // so code page 1254 is tried.
             if (txt.Contains("\uFFFD")) txt = Encoding.GetEncoding(1254).GetString(b);
@@ -496,11 +496,13 @@ static class XlsReader
         }
         else
         {
-            // One separator is chosen for the whole text: tab over semicolon over comma.
+            // One separator is chosen for the whole text: tab over semicolon over comma. A separator
+            // inside double quotes belongs to the field.
             char sep = txt.Contains('\t') ? '\t' : (txt.Contains(';') ? ';' : ',');
             foreach (var line in txt.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
                 if (line.Trim().Length > 0)
-                    sh.Rows.Add(line.Split(sep).Select(x => x.Trim().Trim('"')).ToArray());
+                    sh.Rows.Add(Regex.Matches(line, "(?<=^|" + Regex.Escape(sep.ToString()) + ")(?: *\"(?:[^\"]|\"\")*\" *|[^" + Regex.Escape(sep.ToString()) + "]*)")
+                        .Cast<Match>().Select(x => x.Value.Trim().Trim('"')).ToArray());
         }
         return new List<XlsSheet> { sh };
     }

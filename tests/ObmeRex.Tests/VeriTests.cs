@@ -55,6 +55,17 @@ public class VeriTests : IDisposable
         }
     }
 
+    // Excel'in "CSV UTF-8" kaydı: baştaki BOM ilk başlığa girmez, tırnak içindeki ayırıcı sütunu bölmez.
+    [Fact]
+    public void CsvWithBomKeepsQuotedSeparatorInItsCell()
+    {
+        string yol = Path.Combine(dir, "liste.csv");
+        File.WriteAllText(yol, "\"Hasta Adı\";Telefon;İlaç Adı\r\n\"Mehmet Demir\";0533 444 55 66;\"Parol; 500 mg\"\r\n", new UTF8Encoding(true));
+        var rows = XlsReader.Read(yol)[0].Rows;
+        Assert.Equal(new[] { "Hasta Adı", "Telefon", "İlaç Adı" }, rows[0]);
+        Assert.Equal(new[] { "Mehmet Demir", "0533 444 55 66", "Parol; 500 mg" }, rows[1]);
+    }
+
     // Testin SQLite veritabanı: Mono'nun kendi yapılandırması "sqlite3"ü, App.config'in winsqlite3.dll'yi
     // eşlediği libsqlite3.so.0'a eşler.
     [DllImport("sqlite3")] static extern int sqlite3_open(byte[] yol, out IntPtr db);
