@@ -84,8 +84,11 @@ class InfoCard : Form
         life = new Timer { Interval = Math.Max(5, Seconds) * 1000 };
         life.Tick += delegate { life.Stop(); Close(); };
         life.Start();
-        // Nothing restarts the timer, so once hovered the card stays until ✕ is clicked.
+        // Nothing restarts the timer, so once hovered the card stays until ✕ is clicked. The
+        // children cover all but the 1-pixel border, so their MouseEnter stops it too.
         MouseEnter += delegate { life.Stop(); };     // üzerine gelince açık kalsın
+        foreach (Control c in new Control[] { root, strip, flow, head, close }) c.MouseEnter += delegate { life.Stop(); };
+        foreach (Control c in flow.Controls) c.MouseEnter += delegate { life.Stop(); };
         FormClosed += delegate { life.Dispose(); };
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 // Medula okuma: okuma döngüsünün sayfa işleyicisi, kayıtlı bir Medula sayfasıyla (data/).
@@ -34,6 +35,10 @@ public class MedulaOkumaTests : IDisposable
             Assert.Equal(new object[] { c.id, "CONCOR 5 MG 30 TABLET", 30, "2026-03-01", "Rapor: 12345", true },
                 new object[] { r.customerId, r.drug, r.intervalDays, r.lastDate, r.note, r.raporlu });
             Assert.NotNull(f.medulaKart);
+            // İmleç kartın yazısına (çerçevesine değil) gelince süresi durur, kart açık kalır.
+            var satir = f.medulaKart.Controls[0].Controls[0].Controls[0];
+            typeof(System.Windows.Forms.Control).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(satir, new object[] { EventArgs.Empty });
+            Assert.False(((System.Windows.Forms.Timer)typeof(InfoCard).GetField("life", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f.medulaKart)).Enabled);
             var log = db.autoLog.Single();
             Assert.True(log.customerCreated);
             Kapat(f);
