@@ -211,16 +211,17 @@ internal class MessagesDialog : WinForms.Form
         card.Controls.Add(lErr);
         byte[] pending = null;
         // Send needs at least 3 non-space characters or a pending image, so an image-only reply is
-        // allowed.
-        Action refresh = new Action(delegate { bSend.Enabled = (tb.Text.Trim().Length >= 3 || pending != null); });
+        // allowed. While a send is in flight (text read-only) it stays disabled.
+        Action refresh = new Action(delegate { bSend.Enabled = !tb.ReadOnly && (tb.Text.Trim().Length >= 3 || pending != null); });
         Action<byte[]> setPending = new Action<byte[]>(delegate(byte[] jpg)
         {
             pending = jpg;
             // Bağlantı alanı yeni metnin uzunluğundan hesaplanır: önce metni kur
             lAtt.Text = (jpg == null ? "" : "Görsel eklendi (" + Math.Max(1, jpg.Length / 1024) + " KB) · kaldır");
-            // Only the last 6 characters, "kaldır", act as the link. With no image the link area
-            // is empty.
-            lAtt.LinkArea = (jpg == null ? new WinForms.LinkArea(0, 0) : new WinForms.LinkArea(lAtt.Text.Length - 6, 6));
+            // Only the last 6 characters, "kaldır", act as the link. With no image the label is
+            // hidden and its link area is left as it is: an empty one on empty text throws in Mono's
+            // LinkLabel on the next mouse move or focus change.
+            if (jpg != null) lAtt.LinkArea = new WinForms.LinkArea(lAtt.Text.Length - 6, 6);
             lAtt.Visible = (jpg != null);
             refresh();
         });
