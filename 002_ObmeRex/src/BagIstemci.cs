@@ -53,9 +53,10 @@ internal class BagIstemci : IDisposable
             catch (Exception x) { Log.Error("Bağlantı", x); if (durum == "bagli") durum = "yok"; }
             // Failed attempts double the wait up to the cap: 5000, 10000, 20000, 40000, then 60000
             // ms. A good session resets it to DenemeMs.
-            d = oldu ? DenemeMs : Math.Min(DenemeEnCokMs, d * 2);
+            if (oldu) d = DenemeMs;
             // Returns as soon as Dispose sets the signal.
             if (durSinyali.WaitOne(d)) return;
+            if (!oldu) d = Math.Min(DenemeEnCokMs, d * 2);
         }
     }
 

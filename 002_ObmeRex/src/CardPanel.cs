@@ -58,6 +58,7 @@ internal class CardPanel : Panel
                         Theme.Mix(Fill2.IsEmpty ? FillColor : Fill2, Color.White, .10f),
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 g.Clip = clip;
+                clip.Dispose();
             }
         }
 

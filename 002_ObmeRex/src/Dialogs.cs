@@ -376,7 +376,7 @@ class MergeDialog : DialogBase
         Note("\"" + src.name + "\" kaydının tüm işlemleri ve hatırlatmaları seçeceğiniz hastaya taşınır; aynı ilacın iki hatırlatması varsa daha yeni olanı kalır. \"" + src.name + "\" kaydı silinenler kutusuna gider.");
         cmb = Field("Hangi hastayla birleştirilsin?", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList });
         string nsrc = U.Norm(src.name);
-        int def = 0, ix = 0;
+        int def = -1, ix = 0;
         // Sorted case-insensitively with Turkish culture rules.
         foreach (var c in others.OrderBy(c => c.name, StringComparer.Create(U.TR, true)))
         {
@@ -387,10 +387,10 @@ class MergeDialog : DialogBase
             // Preselects the first name that, after U.Norm, starts with the source name, is its
             // prefix, or equals it once spaces are removed. Source names of two characters or
             // fewer never match, and the first item stays selected when nothing matches.
-            if (def == 0 && nsrc.Length > 2 && (n.StartsWith(nsrc) || nsrc.StartsWith(n) || n.Replace(" ", "") == nsrc.Replace(" ", ""))) def = ix;
+            if (def < 0 && nsrc.Length > 2 && (n.StartsWith(nsrc) || nsrc.StartsWith(n) || n.Replace(" ", "") == nsrc.Replace(" ", ""))) def = ix;
             ix++;
         }
-        cmb.SelectedIndex = def;
+        cmb.SelectedIndex = Math.Max(def, 0);
         AddButtons("Birleştir");
     }
 }

@@ -239,6 +239,9 @@ class KisiSorForm : Form
         life.Tick += delegate { life.Stop(); Close(); };
         life.Start();
         FormClosed += delegate { life.Dispose(); };
+        // Kartın kendi yazı tipleri (form, başlık, kalın ilk satır) pencereyle birlikte bırakılır.
+        Font[] yazilar = { Font, head.Font, flow.Controls[0].Font };
+        Disposed += delegate { foreach (Font y in yazilar) y.Dispose(); };
     }
     // Etiketi iki satıra böler: ad + yaş ilk satırda, TC ve gerisi ikincide.
     static string IkiSatir(string etiket)

@@ -93,6 +93,8 @@ class EslesmeAnaForm : Form
         // clicks can still be handled during this wait.
         while (th.IsAlive) { Application.DoEvents(); Thread.Sleep(50); }
         UseWaitCursor = false;
+        // Closed during the wait: no pairing server is started, as nothing would release it.
+        if (IsDisposed) return;
 
         if (err != null)
         {

@@ -691,16 +691,18 @@ class SettingsDialog : Form
                     g.FillRectangle(b, U.P(16), U.P(40), U.P(18), U.P(3));
                     g.FillRectangle(b, U.P(52), U.P(30), U.P(50), U.P(3));
                 }
-                TextRenderer.DrawText(g, pp.Name, new Font(U.FontName, 9f, sel ? FontStyle.Bold : FontStyle.Regular),
-                    new Rectangle(U.P(8), U.P(66), tile.Width - U.P(16), U.P(30)), pp.Text,
-                    TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+                using (Font f = new Font(U.FontName, 9f, sel ? FontStyle.Bold : FontStyle.Regular))
+                    TextRenderer.DrawText(g, pp.Name, f,
+                        new Rectangle(U.P(8), U.P(66), tile.Width - U.P(16), U.P(30)), pp.Text,
+                        TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                 using (GraphicsPath gp = Theme.Round(r, U.P(8)))
                 using (Pen pen = new Pen(sel ? Theme.Mix(pp.Accent, Color.White, 0.1f) : Theme.Stroke, sel ? 3f : 1f))
                     g.DrawPath(pen, gp);
                 if (sel)
-                    TextRenderer.DrawText(g, "✔", new Font(U.FontName, 10f, FontStyle.Bold),
-                        new Rectangle(tile.Width - U.P(28), U.P(66), U.P(22), U.P(30)), pp.Accent,
-                        TextFormatFlags.VerticalCenter);
+                    using (Font f = new Font(U.FontName, 10f, FontStyle.Bold))
+                        TextRenderer.DrawText(g, "✔", f,
+                            new Rectangle(tile.Width - U.P(28), U.P(66), U.P(22), U.P(30)), pp.Accent,
+                            TextFormatFlags.VerticalCenter);
             };
             tile.Click += delegate
             {
