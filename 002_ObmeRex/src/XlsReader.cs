@@ -499,10 +499,11 @@ static class XlsReader
             // One separator is chosen for the whole text: tab over semicolon over comma. A separator
             // inside double quotes belongs to the field.
             char sep = txt.Contains('\t') ? '\t' : (txt.Contains(';') ? ';' : ',');
+            string ayr = Regex.Escape(sep.ToString());
+            string alan = "(?<=^|" + ayr + ")(?: *\"(?:[^\"]|\"\")*\" *|[^" + ayr + "]*)";
             foreach (var line in txt.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
                 if (line.Trim().Length > 0)
-                    sh.Rows.Add(Regex.Matches(line, "(?<=^|" + Regex.Escape(sep.ToString()) + ")(?: *\"(?:[^\"]|\"\")*\" *|[^" + Regex.Escape(sep.ToString()) + "]*)")
-                        .Cast<Match>().Select(x => x.Value.Trim().Trim('"')).ToArray());
+                    sh.Rows.Add(Regex.Matches(line, alan).Cast<Match>().Select(x => x.Value.Trim().Trim('"')).ToArray());
         }
         return new List<XlsSheet> { sh };
     }
