@@ -34,7 +34,7 @@ partial class Kurulum : Form
         Application.Run(new Kurulum());
     }
 
-    readonly string here = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
+    readonly string here = Path.GetDirectoryName(Application.ExecutablePath);
 
     Kurulum()
     {
@@ -67,7 +67,7 @@ partial class Kurulum : Form
         degistir.Click += delegate
         {
             using (FolderBrowserDialog fd = new FolderBrowserDialog { ShowNewFolderButton = true })
-                if (fd.ShowDialog(this) == DialogResult.OK) tDir.Text = System.IO.Path.Combine(fd.SelectedPath, RunAdiYeni);
+                if (fd.ShowDialog(this) == DialogResult.OK) tDir.Text = Path.Combine(fd.SelectedPath, RunAdiYeni);
         };
         Controls.AddRange(new Control[]{ tDir, degistir });
         y += 46;
@@ -119,9 +119,9 @@ partial class Kurulum : Form
     /// </summary>
     static string DefaultDir(string runValue, string localAppData, string systemRoot)
     {
-        try { if (!string.IsNullOrEmpty(runValue)) { string exe = RunExe(runValue); if (BizimExe(exe)) return System.IO.Path.GetDirectoryName(exe); } } catch { }
-        try { if (!string.IsNullOrEmpty(localAppData)) { string d = System.IO.Path.Combine(localAppData, RunAdiYeni); if (File.Exists(System.IO.Path.Combine(d, "ObmeRex.exe")) || File.Exists(System.IO.Path.Combine(d, "Veresiye.exe"))) return d; } } catch { }
-        return System.IO.Path.Combine(string.IsNullOrEmpty(systemRoot) ? @"C:\" : systemRoot, RunAdiYeni);
+        try { if (!string.IsNullOrEmpty(runValue)) { string exe = RunExe(runValue); if (BizimExe(exe)) return Path.GetDirectoryName(exe); } } catch { }
+        try { if (!string.IsNullOrEmpty(localAppData)) { string d = Path.Combine(localAppData, RunAdiYeni); if (File.Exists(Path.Combine(d, "ObmeRex.exe")) || File.Exists(Path.Combine(d, "Veresiye.exe"))) return d; } } catch { }
+        return Path.Combine(string.IsNullOrEmpty(systemRoot) ? @"C:\" : systemRoot, RunAdiYeni);
     }
     static string RunExe(string runValue)
     {
@@ -137,12 +137,12 @@ partial class Kurulum : Form
         try
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
-            string ad = System.IO.Path.GetFileName(path);
+            string ad = Path.GetFileName(path);
             if (string.Equals(ad, "ObmeRex.exe", StringComparison.OrdinalIgnoreCase)) return true;
             // Veresiye.exe counts as ours only inside a folder named ObmeRex, so an unrelated
             // Veresiye.exe is never taken or deleted. The file must exist either way.
             return string.Equals(ad, "Veresiye.exe", StringComparison.OrdinalIgnoreCase)
-                && string.Equals(System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(path)), RunAdiYeni, StringComparison.OrdinalIgnoreCase);
+                && string.Equals(Path.GetFileName(Path.GetDirectoryName(path)), RunAdiYeni, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
@@ -150,7 +150,7 @@ partial class Kurulum : Form
     {
         try
         {
-            string exe = System.IO.Path.Combine(here, "ObmeRex.exe");
+            string exe = Path.Combine(here, "ObmeRex.exe");
             if (!File.Exists(exe)) return null;
             FileVersionInfo i = FileVersionInfo.GetVersionInfo(exe);
             // The neighbouring exe is used only if its FileDescription, trimmed, is exactly
@@ -166,8 +166,8 @@ partial class Kurulum : Form
         {
             // When the installer runs from a folder named "guncelleme", its parent is offered as
             // the shared folder. The second-computer box starts checked only in that case.
-            if (string.Equals(System.IO.Path.GetFileName(here), "guncelleme", StringComparison.OrdinalIgnoreCase))
-                return System.IO.Path.GetDirectoryName(here);
+            if (string.Equals(Path.GetFileName(here), "guncelleme", StringComparison.OrdinalIgnoreCase))
+                return Path.GetDirectoryName(here);
         }
         catch { }
         return "";
@@ -180,11 +180,11 @@ partial class Kurulum : Form
         { try { if (!string.IsNullOrEmpty(d) && Directory.Exists(d) && !res.Any(x => x.Value == d)) res.Add(new KeyValuePair<string, string>(n, d)); } catch { } };
         add("OneDrive", Environment.GetEnvironmentVariable("OneDrive"));
         string me = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        add("Dropbox", System.IO.Path.Combine(me, "Dropbox"));
-        add("Google Drive", System.IO.Path.Combine(me, "Google Drive"));
+        add("Dropbox", Path.Combine(me, "Dropbox"));
+        add("Google Drive", Path.Combine(me, "Google Drive"));
         try
         { foreach (DriveInfo d in DriveInfo.GetDrives()) if (d.IsReady)
-                foreach (string ad in new[] { "My Drive", "Drive'ım" }) add("Google Drive", System.IO.Path.Combine(d.RootDirectory.FullName, ad)); }
+                foreach (string ad in new[] { "My Drive", "Drive'ım" }) add("Google Drive", Path.Combine(d.RootDirectory.FullName, ad)); }
         catch { }
         return res;
     }
@@ -207,14 +207,14 @@ partial class Kurulum : Form
     void Install()
     {
         string hedef = tDir.Text.Trim();
-        string wDir = tShared.Text.Trim();
+        string ortak = tShared.Text.Trim();
         try
         {
             // Both checks run before anything is written to disk.
             if (hedef.Length == 0) { MessageBox.Show(this, "Kurulacak klasörü seçin.", Text); return; }
-            if (wDir.Length > 0) { string sorun = LanPath.LanProblem(wDir); if (sorun != null) { MessageBox.Show(this, sorun, "Bu klasör kullanılamaz", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } }
-            string exe = System.IO.Path.Combine(hedef, "ObmeRex.exe");
-            string exeEski = System.IO.Path.Combine(hedef, "Veresiye.exe");
+            if (ortak.Length > 0) { string sorun = LanPath.LanProblem(ortak); if (sorun != null) { MessageBox.Show(this, sorun, "Bu klasör kullanılamaz", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } }
+            string exe = Path.Combine(hedef, "ObmeRex.exe");
+            string exeEski = Path.Combine(hedef, "Veresiye.exe");
             // Install is refused only while a process runs from this exact target path. Copies in
             // other folders do not block it. Processes whose module can't be read are skipped.
             foreach (string ad in new[] { RunAdiYeni, "Veresiye" })
@@ -222,32 +222,32 @@ partial class Kurulum : Form
                     try { string pe = p.MainModule.FileName; if (string.Equals(pe, exe, StringComparison.OrdinalIgnoreCase) || string.Equals(pe, exeEski, StringComparison.OrdinalIgnoreCase)) { MessageBox.Show(this, "ObmeRex bu bilgisayarda açık. Saat yanındaki simgeye sağ tıklayıp kapatın, sonra tekrar Kur'a basın.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information); return; } } catch { }
             Directory.CreateDirectory(hedef);
             // Icon and per-computer settings files go in this hidden Sistem folder.
-            string sistem = System.IO.Path.Combine(hedef, "Sistem"); DirectoryInfo di = Directory.CreateDirectory(sistem); di.Attributes |= FileAttributes.Hidden;
+            string sistem = Path.Combine(hedef, "Sistem"); DirectoryInfo di = Directory.CreateDirectory(sistem); di.Attributes |= FileAttributes.Hidden;
             // Paket içinde ObmeRex.exe varsa onunla kur; değilse gömülü varsayılanla.
             string yaninda = YanindakiProgram(here);
             // Comparing full paths stops the exe from being copied onto itself when the installer
             // runs from the target folder; that exe is then kept as it is.
-            if (yaninda != null && !string.Equals(System.IO.Path.GetFullPath(yaninda), System.IO.Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase) && !string.Equals(System.IO.Path.GetFullPath(yaninda), System.IO.Path.GetFullPath(exeEski), StringComparison.OrdinalIgnoreCase))
+            if (yaninda != null && !string.Equals(Path.GetFullPath(yaninda), Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase) && !string.Equals(Path.GetFullPath(yaninda), Path.GetFullPath(exeEski), StringComparison.OrdinalIgnoreCase))
             { File.Copy(yaninda, exe, true); File.SetLastWriteTimeUtc(exe, File.GetLastWriteTimeUtc(yaninda)); }
             else if (yaninda == null) { using (Stream kaynak = Res("ObmeRex.exe")) using (FileStream cikti = File.Create(exe)) kaynak.CopyTo(cikti); }
             // Eski Veresiye Defteri sürümündeki exe adı kalmışsa kaldır
             if (BizimExe(exeEski)) { try { File.Delete(exeEski); } catch { } }
-            string ico = System.IO.Path.Combine(sistem, "obmerex.ico");
+            string ico = Path.Combine(sistem, "obmerex.ico");
             using (Stream kaynak = Res("obmerex.ico")) using (FileStream cikti = File.Create(ico)) kaynak.CopyTo(cikti);
             // The icon is now kept in Sistem, so an icon left at the install root is removed.
-            if (File.Exists(System.IO.Path.Combine(hedef, "obmerex.ico"))) { try { File.Delete(System.IO.Path.Combine(hedef, "obmerex.ico")); } catch { } }
-            if (wDir.Length > 0)
+            if (File.Exists(Path.Combine(hedef, "obmerex.ico"))) { try { File.Delete(Path.Combine(hedef, "obmerex.ico")); } catch { } }
+            if (ortak.Length > 0)
             {
-                Directory.CreateDirectory(wDir);
+                Directory.CreateDirectory(ortak);
                 // Written without a BOM, so the file holds only the path text.
-                File.WriteAllText(System.IO.Path.Combine(sistem, "veri-yeri.txt"), wDir, new UTF8Encoding(false));
+                File.WriteAllText(Path.Combine(sistem, "veri-yeri.txt"), ortak, new UTF8Encoding(false));
             }
             // Only written when checked. An unchecked box leaves an existing file in place.
             if (cHome.Checked)
-                File.WriteAllText(System.IO.Path.Combine(sistem, "bu-bilgisayar.txt"), "# Bu dosya yalnızca bu bilgisayarın ayarlarıdır (1 = açık, 0 = kapalı)\r\notomatikwhatsapp=0\r\nmedula=0\r\nbotanikkarti=0\r\n", new UTF8Encoding(false));
+                File.WriteAllText(Path.Combine(sistem, "bu-bilgisayar.txt"), "# Bu dosya yalnızca bu bilgisayarın ayarlarıdır (1 = açık, 0 = kapalı)\r\notomatikwhatsapp=0\r\nmedula=0\r\nbotanikkarti=0\r\n", new UTF8Encoding(false));
             if (cDesk.Checked)
-                Shortcut(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ObmeRex.lnk"), exe, hedef, ico);
-            string smLink = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ObmeRex.lnk");
+                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ObmeRex.lnk"), exe, hedef, ico);
+            string smLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ObmeRex.lnk");
             Shortcut(smLink, exe, hedef, ico);
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
             {
@@ -261,7 +261,7 @@ partial class Kurulum : Form
                 // argument is passed to the installed exe.
                 if (cAuto.Checked) k.SetValue(ad, "\"" + exe + "\" /tray"); else if (k.GetValue(ad) != null) k.DeleteValue(ad);
             }
-            MessageBox.Show(this, "✔ ObmeRex kuruldu.\n\nKlasör: " + hedef + (wDir.Length > 0 ? "\nOrtak klasör: " + wDir + "\n\nİlk açılışta eczanedeki açılış şifreniz bir kez sorulacak." : "") + "\n\nProgram şimdi açılıyor.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, "✔ ObmeRex kuruldu.\n\nKlasör: " + hedef + (ortak.Length > 0 ? "\nOrtak klasör: " + ortak + "\n\nİlk açılışta eczanedeki açılış şifreniz bir kez sorulacak." : "") + "\n\nProgram şimdi açılıyor.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = hedef });
             Close();
         }
