@@ -48,11 +48,11 @@ static class Kisi
         // Compared only at equal length and only where both sides have a digit. One differing
         // digit means another person. At least 5 agreeing digits count as the same. Different
         // lengths that are not equal strings give 0.
-        int zc = 0;
+        int ayniHane = 0;
         if (a.Length == b.Length)
             for (int i = 0; i < a.Length; i++)
-                if (char.IsDigit(a[i]) && char.IsDigit(b[i])) { if (a[i] != b[i]) return -1; zc++; }
-        return zc >= 5 ? 1 : 0;
+                if (char.IsDigit(a[i]) && char.IsDigit(b[i])) { if (a[i] != b[i]) return -1; ayniHane++; }
+        return ayniHane >= 5 ? 1 : 0;
     }
     /// <summary>
     /// True only for exactly 11 digits after trimming.

@@ -66,8 +66,8 @@ class PendingAnyDialog : DialogBase
         dAlarmDay.Value = t.Date; cHour.SelectedIndex = t.Hour; cMin.SelectedIndex = t.Minute / 5;
         dAlarmDay.Invalidate();
     }
-    static string Label_(Customer c) { return c.name + (string.IsNullOrWhiteSpace(c.phone) ? "" : "  ·  " + c.phone); }
-    static string Label2_(Customer c) { return string.IsNullOrWhiteSpace(c.phone) ? null : c.phone + "  ·  " + c.name; }
+    static string NameLabel(Customer c) { return c.name + (string.IsNullOrWhiteSpace(c.phone) ? "" : "  ·  " + c.phone); }
+    static string PhoneLabel(Customer c) { return string.IsNullOrWhiteSpace(c.phone) ? null : c.phone + "  ·  " + c.name; }
 
     public PendingAnyDialog(List<Customer> list, AutoCompleteStringCollection drugs, Customer preselect)
         : base("Bekleyen ilaç ekle", 2)
@@ -77,9 +77,9 @@ class PendingAnyDialog : DialogBase
         var ac = new AutoCompleteStringCollection();
         // Each patient is offered as both "name · phone" and "phone · name", so typing either the
         // name or the phone suggests them. The exact lookup on save accepts both forms.
-        foreach (Customer c in list) { ac.Add(Label_(c)); string d = Label2_(c); if (d != null) ac.Add(d); }
+        foreach (Customer c in list) { ac.Add(NameLabel(c)); string d = PhoneLabel(c); if (d != null) ac.Add(d); }
         tPatient = Field("Hasta *", new TextBox { AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.CustomSource, AutoCompleteCustomSource = ac });
-        if (preselect != null) tPatient.Text = Label_(preselect);
+        if (preselect != null) tPatient.Text = NameLabel(preselect);
         cKind = Field("Tür", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList });
         cKind.Items.AddRange(new object[] { "Sipariş (gelince haber ver)", "Emanet (eksik verildi, sonra verilecek)", "Eve teslimat", "Reçetesi sonra gelecek" });
         cKind.SelectedIndex = 0;
@@ -133,7 +133,7 @@ class PendingAnyDialog : DialogBase
 
         cKind.SelectedIndexChanged += delegate { dDue.Enabled = Kind == "teslimat"; dDue.Invalidate(); };
 
-        ActiveControl = preselect == null ? (Control)tPatient : tDrug;
+        ActiveControl = preselect == null ? tPatient : tDrug;
 
         var save = AddButtons("Ekle");
         save.Click += delegate
@@ -144,14 +144,14 @@ class PendingAnyDialog : DialogBase
             // A one-minute grace means a slot that has only just begun is still accepted.
             if (AlarmAt != null && (AlarmAt.Value) < DateTime.Now.AddMinutes(-1)) { MessageBox.Show(this, "Bildirim zamanı geçmişte kalıyor. Daha ileri bir saat seçin.", Text); DialogResult = DialogResult.None; cHour.Focus(); return; }
             string txt = PatientText;
-            Patient = customers.FirstOrDefault(delegate(Customer c) { return Label_(c) == txt || Label2_(c) == txt; });
+            Patient = customers.FirstOrDefault(delegate(Customer c) { return NameLabel(c) == txt || PhoneLabel(c) == txt; });
             if (Patient == null)
             {
                 // Fallback when the text is not an exact suggestion. It matches on the folded
                 // name, or on phone digits when at least 7 are typed, so short numbers don't hit
                 // many phones.
-                string fold = Fold_(txt), digits = Regex.Replace(txt, @"\D", "");
-                var cand = customers.Where(delegate(Customer c) { return Fold_(c.name) == fold || (digits.Length >= 7 && Regex.Replace(c.phone ?? "", @"\D", "").Contains(digits)); }).ToList();
+                string fold = Fold(txt), digits = Regex.Replace(txt, @"\D", "");
+                var cand = customers.Where(delegate(Customer c) { return Fold(c.name) == fold || (digits.Length >= 7 && Regex.Replace(c.phone ?? "", @"\D", "").Contains(digits)); }).ToList();
                 // A single match is taken and the dialog closes normally.
                 if (cand.Count == 1) { Patient = cand[0]; return; }
                 if (cand.Count > 1) { MessageBox.Show(this, "Bu adla birden fazla hasta var. Önerilerden telefonuyla birlikte seçin.", Text); DialogResult = DialogResult.None; tPatient.Focus(); return; }
@@ -161,7 +161,7 @@ class PendingAnyDialog : DialogBase
             }
         };
     }
-    static string Fold_(string s)
+    static string Fold(string s)
     {
         s = U.Norm(s);
         var sb = new StringBuilder();

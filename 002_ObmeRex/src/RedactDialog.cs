@@ -172,13 +172,13 @@ class RedactDialog : Form
     /// <summary>Görselin önizlemede çizildiği alan: büyütülmeden sığdırılır ve ortalanır.</summary>
     private Rectangle Fit()
     {
-        var view = this.view.ClientRectangle;
-        view.Inflate(-U.P(12), -U.P(12));
+        var area = view.ClientRectangle;
+        area.Inflate(-U.P(12), -U.P(12));
         // Capped at 1, so small images are never enlarged. Max(1, …) below keeps the width
         // non-zero for the divisions in MouseUp and PaintView.
-        double k = Math.Min(1.0, Math.Min((double)view.Width / img.Width, (double)view.Height / img.Height));
+        double k = Math.Min(1.0, Math.Min((double)area.Width / img.Width, (double)area.Height / img.Height));
         int w = Math.Max(1, (int)(img.Width * k)), h = Math.Max(1, (int)(img.Height * k));
-        return new Rectangle(view.X + (view.Width - w) / 2, view.Y + (view.Height - h) / 2, w, h);
+        return new Rectangle(area.X + (area.Width - w) / 2, area.Y + (area.Height - h) / 2, w, h);
     }
 
     /// <summary>Kaynak görsel koordinatında bir kutu ekler.</summary>

@@ -152,12 +152,12 @@ static class XlsReader
         int cch = cch16 ? BitConverter.ToUInt16(d, p) : d[p];
         p += cch16 ? 2 : 1;
         byte flags = d[p++];
-        bool high = (flags & 0x01) != 0, ext = (flags & 0x08) != 0, rich = (flags & 0x04) != 0;
+        bool high = (flags & 0x01) != 0, rich = (flags & 0x08) != 0, ext = (flags & 0x04) != 0;
         int run = 0, ext2 = 0;
         // Flag 0x08 adds a 2-byte count of 4-byte format runs and flag 0x04 a 4-byte extension
         // length. Both are skipped after the text so p lands on the next field.
-        if (ext) { run = BitConverter.ToUInt16(d, p); p += 2; }
-        if (rich) { ext2 = BitConverter.ToInt32(d, p); p += 4; }
+        if (rich) { run = BitConverter.ToUInt16(d, p); p += 2; }
+        if (ext) { ext2 = BitConverter.ToInt32(d, p); p += 4; }
         // Flag bit 0 selects UTF-16; otherwise one byte per character, the low byte of UTF-16
         // (Latin-1), as the shared-string path reads it.
         string s = high ? Encoding.Unicode.GetString(d, p, Math.Min(cch * 2, d.Length - p))
@@ -194,8 +194,8 @@ static class XlsReader
             var r = recs[i];
             if (r.Type == 0x85) // BOUNDSHEET
             {
-                int cch = 6; // skip lbPlyPos+grbit to name; cch at offset 6
-                string name = UStr(r.Data, ref cch, false);
+                int p = 6; // skip lbPlyPos+grbit to name; cch at offset 6
+                string name = UStr(r.Data, ref p, false);
                 // The first four bytes are the stream offset of the sheet's BOF record, matched
                 // later against Rec.Pos.
                 bounds.Add(new KeyValuePair<string, int>(name, BitConverter.ToInt32(r.Data, 0)));
@@ -205,19 +205,19 @@ static class XlsReader
                 var segs = new List<byte[]> { r.Data };
                 int j = i + 1;
                 while (j < recs.Count && recs[j].Type == 0x3C) segs.Add(recs[j++].Data);
-                var sb = new Seg(segs);
-                sb.Skip(4); // cstTotal
-                int n = sb.I32();
-                for (int k = 0; k < n && !sb.End; k++)
+                var seg = new Seg(segs);
+                seg.Skip(4); // cstTotal
+                int n = seg.I32();
+                for (int k = 0; k < n && !seg.End; k++)
                 {
                     try
                     {
-                        int cch = sb.U16();
-                        byte fl = sb.Byte();
-                        bool high = (fl & 1) != 0, ext = (fl & 8) != 0, rich = (fl & 4) != 0;
-                        int run = ext ? sb.U16() : 0, ext2 = rich ? sb.I32() : 0;
-                        sst.Add(sb.Chars(cch, high));
-                        sb.Skip(run * 4 + ext2);
+                        int cch = seg.U16();
+                        byte fl = seg.Byte();
+                        bool high = (fl & 1) != 0, rich = (fl & 8) != 0, ext = (fl & 4) != 0;
+                        int run = rich ? seg.U16() : 0, ext2 = ext ? seg.I32() : 0;
+                        sst.Add(seg.Chars(cch, high));
+                        seg.Skip(run * 4 + ext2);
                     }
                     catch { break; }
                 }

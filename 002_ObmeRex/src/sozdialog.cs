@@ -55,8 +55,8 @@ internal class SozDialog : DialogBase
         tTutar = Field<TextBox>("Ne kadar ödeyecek? ₺", new TextBox { Text = U.AmountText(acik != null && acikKalan > 0 ? acikKalan : borc) });
         tNot = Field<TextBox>("Not (isteğe bağlı)", new TextBox { MaxLength = 120 });
         Note("Ödemeyi her zamanki gibi Tahsilat'tan alın; söz kendiliğinden tamamlanır. Söz günü gelene kadar bu hastaya borç hatırlatması çıkmaz. Hastaya kendiliğinden mesaj gitmez.");
-        var de = AddButtons(acik != null ? "Yeni sözü kaydet" : "Kaydet");
-        de.Click += (s2, e2) =>
+        var bKaydet = AddButtons(acik != null ? "Yeni sözü kaydet" : "Kaydet");
+        bKaydet.Click += (s2, e2) =>
         {
             string h = Hata();
             // Resetting DialogResult keeps the dialog open so the entry can be corrected.
@@ -69,7 +69,7 @@ internal class SozDialog : DialogBase
             // entered values.
             bKald.Click += (s2, e2) => { Kaldir = true; DialogResult = DialogResult.OK; };
             // Placed next to the save button.
-            de.Parent.Controls.Add(bKald);
+            bKaydet.Parent.Controls.Add(bKald);
         }
         Theme.Apply(this);
     }
