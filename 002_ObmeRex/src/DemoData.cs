@@ -125,7 +125,7 @@ internal static class DemoData
         // bekleyenler
         Action<int,string,string,string,int,string> P = (ci, drug, kind, status, ago, note) =>
             db.pending.Add(new Pending{ id=id(), customerId=people[ci].id, drug=drug, qty=1, kind=kind, status=status,
-                created=D(-ago), arrived = status=="geldi"?D(0):(string)null, note=note, due = kind=="teslimat"?D(1):(string)null });
+                created=D(-ago), arrived = status=="geldi"?D(0):null, note=note, due = kind=="teslimat"?D(1):null });
         P(0,"Parol 500 mg 20 tablet","emanet","bekliyor",1,"1 kutu eksik verildi");
         P(5,"Lantus Solostar","siparis","geldi",2,"");
         P(8,"Janumet 50/1000 mg","siparis","bekliyor",1,"Depoda yoktu");
@@ -135,8 +135,7 @@ internal static class DemoData
         P(30,"Nexium 40 mg","emanet","bekliyor",4,"");
         // This is customer 0's entry. It notifies at 17:00 today, or one hour from now if it is
         // already past 17:00.
-        var pp = db.pending.First();
-        pp.notifyAt = (DateTime.Now.Hour>=17? DateTime.Now.AddHours(1): today.AddHours(17)).ToString("yyyy-MM-ddTHH:mm");
+        db.pending.First().notifyAt = (DateTime.Now.Hour>=17? DateTime.Now.AddHours(1): today.AddHours(17)).ToString("yyyy-MM-ddTHH:mm");
 
         // arama kayıtları
         string[] res = {"Ulaşıldı","Ulaşılamadı","Gelecek","Mesaj gönderildi"};

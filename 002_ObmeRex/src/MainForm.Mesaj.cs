@@ -26,9 +26,8 @@ partial class MainForm
     {
         var wa = U.Btn("💬 WhatsApp");
         var menu = new ContextMenuStrip();
-        foreach (string k in MesajKonulari)
+        foreach (string konu in MesajKonulari)
         {
-            string konu = k;
             menu.Items.Add(konu, null, delegate { if (secili != null) WhatsAppAc(secili, konu, MesajAyrintisi(secili, konu)); });
         }
         wa.Click += delegate { if (secili != null) menu.Show(wa, 0, wa.Height); };

@@ -346,9 +346,8 @@ partial class MainForm
     void BorcaYazBas()
     {
         if (!YazmaIzni()) return;
-        string ad = ekranOtomasyon;
         decimal? v;
-        Customer c = EkrandanBorc(ad, ekranDenetimleri, receteSon, t => MessageBox.Show(this, "Otomasyon ekranından okunan tutar: " + U.Money(t) + "\n\nBu tutar doğru mu?",
+        Customer c = EkrandanBorc(ekranOtomasyon, ekranDenetimleri, receteSon, t => MessageBox.Show(this, "Otomasyon ekranından okunan tutar: " + U.Money(t) + "\n\nBu tutar doğru mu?",
             "Borca yaz", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes, out v);
         if (c == null)
             MessageBox.Show(this, "Hasta ekrandan okunamadı ya da kayıtlı hasta tam tutmadı: hastayı listeden seçin." + (v.HasValue ? " Tutar (" + U.Money(v.Value) + ") borç satırına yazıldı." : ""),

@@ -87,7 +87,7 @@ static class Merger {
                 object mv;
                 if (mById.TryGetValue(id, out mv)) {
                     string bJ; bool bizdeDegisti = !bvById.TryGetValue(id, out bJ) || bJ != J(mv);
-                    lista.Add(bizdeDegisti ? (object)mv : e);   // bizde değiştiyse bizimki kazanır
+                    lista.Add(bizdeDegisti ? mv : e);   // bizde değiştiyse bizimki kazanır
                 } else if (!bvById.ContainsKey(id)) lista.Add(e);   // yeni kayıt; tabanda olup bizde yoksa biz silmişiz
             }
             foreach (var e in m) {            // karşı tarafta olmayanlar

@@ -143,7 +143,7 @@ internal class MessagesDialog : WinForms.Form
         // The list is copied because removing from Controls while iterating it would break the
         // loop. lInfo is kept and reused for status text.
         foreach (WinForms.Control c in list.Controls.Cast<WinForms.Control>().ToList())
-            if (c != (WinForms.Control)lInfo) { list.Controls.Remove(c); c.Dispose(); }
+            if (c != lInfo) { list.Controls.Remove(c); c.Dispose(); }
         if (items == null) lInfo.Text = "Yazışmalar alınamadı: " + err;
         else if (items.Count == 0) lInfo.Text = "Henüz bir yazışmanız yok. \"+ Yeni konu\" ile ObmeRex ekibine yazabilirsiniz.";
         // The status label shows only on error or when there are no conversations.
@@ -345,7 +345,7 @@ internal class MessagesDialog : WinForms.Form
         // same width.
         int margin = U.P(36);
         int bw = inner - margin;
-        var lb = new WinForms.Label
+        return new WinForms.Label
         {
             AutoSize = true, MaximumSize = new Drawing.Size(bw, 0), MinimumSize = new Drawing.Size(bw, 0),
             Padding = new WinForms.Padding(U.P(10), U.P(6), U.P(10), U.P(8)),
@@ -355,7 +355,6 @@ internal class MessagesDialog : WinForms.Form
             ForeColor = Theme.Text,
             Text = who + " · " + When(t) + "\n" + (text ?? "")
         };
-        return lb;
     }
 }
 
