@@ -157,8 +157,8 @@ partial class MainForm
                 if (q.Length > 0 && !(Kisi.Ad(c.name).ToLower(U.TR).Contains(qAd) && qAd.Length > 0
                     || qTel.Length >= 3 && (System.Text.RegularExpressions.Regex.Replace(c.phone ?? "", @"\D", "").Contains(qTel) || (c.medulaTc ?? "").Contains(qTel))))
                     continue;
-                bool not = db.reminders.Any(r => r.customerId == c.id && Rem.Attention(r, db.settings));
-                var it = new ListViewItem(c.name + (not ? " 🔔" : "")) { Tag = c, UseItemStyleForSubItems = false };
+                bool dikkat = db.reminders.Any(r => r.customerId == c.id && Rem.Attention(r, db.settings));
+                var it = new ListViewItem(c.name + (dikkat ? " 🔔" : "")) { Tag = c, UseItemStyleForSubItems = false };
                 it.SubItems.Add(U.AgeText(c));
                 it.SubItems.Add(string.IsNullOrWhiteSpace(c.phone) ? "—" : PhoneFmt(c.phone).Length > 0 ? PhoneFmt(c.phone) : c.phone);
                 var bs = it.SubItems.Add(b == 0 ? "–" : U.Money(Math.Abs(b)));
