@@ -55,7 +55,7 @@ class SettingsDialog : Form
     TextBox tPw1, tPw2, tBackup2;
     TextBox tWaTime;
     NumericUpDown nStale, nStaleRep, nDays, nRemind, nReport, nEarly, nExpiry, nWaMax, nGapMin, nGapMax, nWaIdle, nCardSec, nHealth, nDailyKeep, nHourlyKeep, nSecondKeep, nOffsite, nTestDays, nSyncSec;
-    CheckBox chkTray, chkAuto, chkMedula, chkCard, chkAlertPopup, chkDrugMsg, chkAutoWa, chkWaDebt, chkWaTaksit, chkRemove, chkSound, chkNoBalloon, chkConfirmDebt, chkSyncOff, chkRxBtn, chkMedulaColor, chkLearn;
+    CheckBox chkTray, chkAuto, chkMedula, chkCard, chkAlertPopup, chkDrugMsg, chkAutoWa, chkWaDebt, chkWaTaksit, chkRemove, chkSound, chkNoBalloon, chkConfirmDebt, chkSync, chkRxBtn, chkMedulaColor, chkLearn;
     ComboBox cmbPay, cmbCorner, cmbFont, cmbPrinter, cmbDepot;
     CheckBox chkSlip, chkDash, chkRemStart;
     Label lblShared;
@@ -824,7 +824,7 @@ class SettingsDialog : Form
 
             Head(p, "Eşitleme");
             // Checked means syncing is on. ApplyTo stores the opposite in syncOff.
-            chkSyncOff = Check(p, EsitlemeYazi, !s.syncOff);
+            chkSync = Check(p, EsitlemeYazi, !s.syncOff);
             nSyncSec = Row(p, "Ortak klasör kaç saniyede bir kontrol edilsin?", Num(3, 120, s.syncSeconds ?? 3), "saniye");
             return;
         }
@@ -902,14 +902,14 @@ class SettingsDialog : Form
         Note(f, "Bu üç seçenek yalnızca bu bilgisayar içindir. Otomatik WhatsApp'ı yalnızca bir bilgisayarda açık tutun; Medula kaydı ve uyarı kartı her bilgisayarda açık olabilir (her bilgisayar kendi ekranındaki reçeteyi kaydeder).");
 
         Head(f, "Eşitleme");
-        chkSyncOff = Check(f, EsitlemeYazi, !s.syncOff);
+        chkSync = Check(f, EsitlemeYazi, !s.syncOff);
         nSyncSec = Row(f, "Ortak klasör kaç saniyede bir kontrol edilsin?", Num(3, 120, s.syncSeconds ?? 3), "saniye");
     }
 
     void BuildSystem()
     {
         FlowLayoutPanel p = Page("Sistem", "\uD83E\uDE7A");
-        Head(p, "ObmeRex 9.46");
+        Head(p, "ObmeRex " + AppInfo.Version);
         Note(p, "Derleme: " + AppInfo.BuildDate
             + "\nProgram klasörü: " + Store.Dir
             + "\nVeri dosyası: " + Store.DataFile
@@ -1071,7 +1071,7 @@ class SettingsDialog : Form
         if (fl != fontLevel) { x.fontLevel = fl; x.bigFont = fl > 0; RestartNeeded = true; }
         // The theme is saved through Theme, not through x.
         if (ThemeKey != Theme.Current.Key) { Theme.SaveTheme(ThemeKey); RestartNeeded = true; }
-        x.syncOff = !chkSyncOff.Checked;
+        x.syncOff = !chkSync.Checked;
         x.syncSeconds = (int)nSyncSec.Value;
         // Local is written only when one of the three flags changed.
         if (Local.AutoWa != chkLocalWa.Checked || Local.Medula != chkLocalMedula.Checked

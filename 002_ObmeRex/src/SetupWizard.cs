@@ -74,12 +74,12 @@ class SetupWizard : Form
 
         // left rail
         var rail = new Panel { Dock = DockStyle.Left, Width = U.P(210), BackColor = Color.FromArgb(11, 61, 47) };
-        var lOwl = new PictureBox
+        var picZoe = new PictureBox
         {
             Bounds = new Rectangle(U.P(24), U.P(26), U.P(56), U.P(56)), SizeMode = PictureBoxSizeMode.Zoom,
             BackColor = Color.Transparent,
         };
-        try { lOwl.Image = Zoe.Bmp(U.P(56)); } catch { /* logo yoksa metin kalır */ }
+        try { picZoe.Image = Zoe.Bmp(U.P(56)); } catch { /* logo yoksa metin kalır */ }
         var lApp = new Label
         {
             Text = "ObmeRex", Font = new Font(U.FontName, 16, FontStyle.Bold), ForeColor = Color.White,
@@ -91,7 +91,7 @@ class SetupWizard : Form
             Bounds = new Rectangle(U.P(24), U.P(140), U.P(180), U.P(260)),
             ForeColor = Color.FromArgb(190, 225, 210), Font = new Font(U.FontName, 10.5f),
         };
-        rail.Controls.Add(lOwl);
+        rail.Controls.Add(picZoe);
         rail.Controls.Add(lApp);
         rail.Controls.Add(lStep);
 
@@ -237,10 +237,10 @@ class SetupWizard : Form
         };
         F(p1).Controls.Add(joinSetup);
 
-        var pw = NewPage("Eczane bilgileri", "Fişlerde, mesajlarda ve raporlarda görünür. Sonra Ayarlar'dan değiştirilebilir.");
-        tName = Field(pw, "Eczane adı *", new TextBox(), 440);
-        tPhone = Field(pw, "Eczane telefonu", new TextBox(), 240);
-        tAddr = Field(pw, "Adres", new TextBox { Multiline = true, Height = U.P(64) }, 440);
+        var pInfo = NewPage("Eczane bilgileri", "Fişlerde, mesajlarda ve raporlarda görünür. Sonra Ayarlar'dan değiştirilebilir.");
+        tName = Field(pInfo, "Eczane adı *", new TextBox(), 440);
+        tPhone = Field(pInfo, "Eczane telefonu", new TextBox(), 240);
+        tAddr = Field(pInfo, "Adres", new TextBox { Multiline = true, Height = U.P(64) }, 440);
 
         // 3 Şifre
         var ps = NewPage("Açılış şifresi", "Program bu şifreyle açılır ve tüm bilgiler bu şifreyle şifrelenir (AES-256).");
