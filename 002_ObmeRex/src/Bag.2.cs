@@ -430,7 +430,7 @@ static class Bag
             // A non-empty mirror is renamed with a timestamp, so the first download starts in an
             // empty folder. This is skipped when the mirror is the data folder itself.
             if (!ayni && Directory.Exists(ayna) && Directory.GetFiles(ayna).Length > 0) Directory.Move(ayna, ayna + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-            var hata = IlkIndir(ayna, a, new IPEndPoint(IPAddress.Parse(a.adres), a.port), "9.46", 120000);
+            var hata = IlkIndir(ayna, a, new IPEndPoint(IPAddress.Parse(a.adres), a.port), AppInfo.Version, 120000);
             if (hata != null) return hata;
             Store.Bekle();
             // This computer's own data file is carried over only when it is not shared, or when

@@ -288,7 +288,7 @@ static class Hesap
             { "iletisim", iletisim ?? "" },
             { "kullanici", s != null ? (s.user ?? "") : "" },
             { "eczane", s != null ? (s.eczane ?? "") : "" },
-            { "surum", "9.46" }
+            { "surum", AppInfo.Version }
         };
         // Giriş yapılmamışsa bile geri bildirim gönderilir.
         if (s != null && !string.IsNullOrEmpty(s.token)) { body["u"] = s.user ?? ""; body["m"] = Lic.MachineCode; body["t"] = s.token; }
@@ -308,7 +308,7 @@ static class Hesap
     {
         Saved s = Session;
         var body = new Dictionary<string, object> { { "op", op }, { "u", s != null ? (s.user ?? "") : "" },
-            { "m", s != null ? Lic.MachineCode : "" }, { "t", s != null ? (s.token ?? "") : "" }, { "v", "9.46" } };
+            { "m", s != null ? Lic.MachineCode : "" }, { "t", s != null ? (s.token ?? "") : "" }, { "v", AppInfo.Version } };
         // Extra keys overwrite the base ones, including "op".
         if (extra != null) foreach (KeyValuePair<string, object> kv in extra) body[kv.Key] = kv.Value;
         return Post("/api/mesajlar", body, out net);
@@ -430,7 +430,7 @@ static class Hesap
         bool net; Dictionary<string, object> d = Post("/api/okuma",
             new Dictionary<string, object> { { "otomasyon", otomasyon ?? "" }, { "kod", kod ?? "" },
                 { "neden", neden ?? "" }, { "ayrinti", ayrinti ?? "" },
-                { "kullanici", s != null ? (s.user ?? "") : "" }, { "eczane", s != null ? (s.eczane ?? "") : "" }, { "surum", "9.46" } }, out net);
+                { "kullanici", s != null ? (s.user ?? "") : "" }, { "eczane", s != null ? (s.eczane ?? "") : "" }, { "surum", AppInfo.Version } }, out net);
         return !net && B(d, "ok");
     }
 

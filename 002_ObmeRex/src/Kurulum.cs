@@ -154,7 +154,7 @@ class EslesmeAnaForm : Form
             // computer sends instead.
             srv = new EslesmeSunucu(code = Eslestirme.NewCode(), new string[0],
                 Environment.MachineName, 47811, 47812);
-            srv.BagYukle = x => Bag.YeniBilgisayar(Bag.KayitDosya, Store.MachineId, x[0], x[1], 47813);
+            srv.BagYukle = x => Bag.YeniBilgisayar(Bag.KayitDosya, Store.MachineId, x[0], x[1], BagSunucu.VarsayilanPort);
             srv.Paired += m => { try { BeginInvoke(new Action(() => OnPaired(m))); } catch { } };
             srv.Start();
         }

@@ -135,7 +135,7 @@ class ThemedMessage : Form
         // Escape maps to the first Cancel or No button. A lone OK button also answers Escape, but
         // AbortRetryIgnore has neither, so Escape does nothing there.
         int cxIdx = opts.FindIndex(x => x.Value == DialogResult.Cancel || x.Value == DialogResult.No);
-        CancelButton = (cxIdx >= 0) ? (IButtonControl)btns[cxIdx] : (opts.Count == 1 ? (IButtonControl)btns[0] : null);
+        CancelButton = (cxIdx >= 0) ? btns[cxIdx] : (opts.Count == 1 ? btns[0] : null);
         // Focus is set on Shown, after the window handle exists, so that the default button
         // actually receives it.
         Shown += delegate { btns[defIdx].Focus(); };

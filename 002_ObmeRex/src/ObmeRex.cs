@@ -161,8 +161,7 @@ internal class PasswordDialog : DialogBase
         StartPosition = FormStartPosition.CenterScreen;
         ShowInTaskbar = true; TopMost = true;
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-        var brand = new BrandPanel { Width = FieldW, Height = U.P(62), LogoSize = U.P(44), Sub = "Eczane takip sistemi", Margin = new Padding(0, 0, 0, U.P(8)) };
-        Span(brand);
+        Span(new BrandPanel { Width = FieldW, Height = U.P(62), LogoSize = U.P(44), Sub = "Eczane takip sistemi", Margin = new Padding(0, 0, 0, U.P(8)) });
         if (users != null && users.Length > 1)
         { cUser = Field("Kullanıcı", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }); cUser.Items.AddRange(users); cUser.SelectedIndex = 0; }
         tPw = Field("Şifre", new TextBox { UseSystemPasswordChar = true });

@@ -29,7 +29,7 @@ internal static class Yavas {
 		// next beat.
 		long tur = Interlocked.Exchange(ref turMs, 0);
 		// Donmanın tamamı ve ölçülen turlar düşüldükten sonra kalan kısmı ayrı adlarla tutulur.
-		if (!ilk && d >= BeatMs + 1000 && d < 120000) { Record(Freeze, d - BeatMs); Record(Olculmeyen, d - BeatMs - tur);
+		if (!ilk && d >= BeatMs + Esik && d < 120000) { Record(Freeze, d - BeatMs); Record(Olculmeyen, d - BeatMs - tur);
 	}
 	}
 	public static bool HasNew { get { lock (stats) return stats.Count > 0; } }
@@ -53,7 +53,7 @@ internal static class Yavas {
 	class Stat { public int N; public long Max; public long Sum; }
 	public static void TurBitti(string what, long ms, int beatFark) {
 		if (beatFark > 1) return;
-		if (ms >= 120000) { Record("2 dakikadan uzun ara (uyku olabilir): " + what, ms); return; }
+		if (ms >= 120000) { Record(Uyku + ": " + what, ms); return; }
 		// Added to turMs so the next Beat subtracts measured work from the gap: a 3000 ms gap with
 		// 1500 ms measured gives a 2750 ms freeze and 1250 ms unmeasured.
 		Record(what, ms); Interlocked.Add(ref turMs, ms);
