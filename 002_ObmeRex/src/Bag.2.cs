@@ -48,8 +48,7 @@ static class Bag
     static bool AyniYol(string a, string b)
     {
         // Trailing backslashes and letter case are ignored when paths are compared.
-        var x = (a ?? "").TrimEnd('\\');
-        return string.Equals(x, (b ?? "").TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+        return string.Equals((a ?? "").TrimEnd('\\'), (b ?? "").TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
     }
 
     public static string RolBul(bool shared, string dataDir, string ayna, bool sabitDisk)
@@ -239,7 +238,7 @@ static class Bag
     static bool MedulaNotu(Reminder r) { return r.note != null && (r.note == "Medula" || r.note.StartsWith("Rapor:", StringComparison.Ordinal)); }
     public static List<Reminder> CiftHatirlatma(Db db)
     {
-        var taranan = new List<Reminder>();
+        var silinen = new List<Reminder>();
         // ToList materialises the groups before the loop removes items from db.reminders, so the
         // list is not changed while it is being enumerated.
         foreach (var g in db.reminders.Where(MedulaNotu).GroupBy(r => r.customerId + "|" + U.Norm(r.drug)).Where(g => g.Count() > 1).ToList())
@@ -254,10 +253,10 @@ static class Bag
                 // skipping empties, its own lastDate and values already listed.
                 foreach (var t in (gider.history ?? new List<string>()).Concat(new[] { gider.lastDate }))
                     { if (tut.history == null) tut.history = new List<string>(); if (!string.IsNullOrEmpty(t) && t != tut.lastDate && !tut.history.Contains(t)) tut.history.Add(t); }
-                db.reminders.Remove(gider); taranan.Add(gider);
+                db.reminders.Remove(gider); silinen.Add(gider);
             }
         }
-        return taranan;
+        return silinen;
     }
 
     public static string[] YeniBilgisayar(string dosya, string anaMakine, string ad, string kimlik, int port)
@@ -318,14 +317,14 @@ static class Bag
     {
         try
         {
-            string ac;
-            Netsh("advfirewall firewall show rule name=\"ObmeRex baglanti\" verbose", out ac);
-            if (!DuvarEksik(ac, exe)) return null;
+            string cikti;
+            Netsh("advfirewall firewall show rule name=\"ObmeRex baglanti\" verbose", out cikti);
+            if (!DuvarEksik(cikti, exe)) return null;
             // The old rule is deleted before adding, so rules with the same name do not pile up.
             // The name here and in DuvarKomutu repeats DuvarAdi, so all three must change
             // together.
-            Netsh("advfirewall firewall delete rule name=\"ObmeRex baglanti\"", out ac);
-            var kod = Netsh(DuvarKomutu(exe), out ac);
+            Netsh("advfirewall firewall delete rule name=\"ObmeRex baglanti\"", out cikti);
+            var kod = Netsh(DuvarKomutu(exe), out cikti);
             if (kod == 0) { Log.Info("Bağlantı için güvenlik duvarı kuralı eklendi"); return null; }
             return "Windows güvenlik duvarı izni verilemedi (kod " + kod + "). Diğer bilgisayar bağlanamazsa güvenlik duvarında ObmeRex'a izin verin.";
         }
@@ -404,13 +403,13 @@ static class Bag
             if (File.Exists(kendiDosya))
             {
                 var hedef = Path.Combine(eski, Path.GetFileName(kendiDosya));
-                var bastan = hedef + ".tmp";
+                var gecici = hedef + ".tmp";
                 // Copying to ".tmp" first and backing up the current file as ".onceki" means a
                 // copy that fails over the network does not leave a half-written file in place.
-                File.Copy(kendiDosya, bastan, true);
+                File.Copy(kendiDosya, gecici, true);
                 if (File.Exists(hedef)) File.Copy(hedef, hedef + ".onceki", true);
-                File.Copy(bastan, hedef, true);
-                File.Delete(bastan);
+                File.Copy(gecici, hedef, true);
+                File.Delete(gecici);
             }
             File.WriteAllText(isaret, eski, new UTF8Encoding(false));
             File.Delete(kayit);

@@ -109,7 +109,7 @@ internal class BagIstemci : IDisposable
         // check stops it.
         if (dur) { h.Kapat(); return false; }
         h.Baslat();
-        h.Kuyruk(1, BagBilgi.Yaz(surum));
+        h.Kuyruk(BagHat.Bilgi, BagBilgi.Yaz(surum));
         Dictionary<string, string> karsi = new Dictionary<string, string>(StringComparer.Ordinal);
         bool listeGeldi = false, surumRed = false;
         ManualResetEvent bitti = new ManualResetEvent(false);
@@ -122,18 +122,18 @@ internal class BagIstemci : IDisposable
                 byte tip;
                 byte[] v = o.Al(out tip);
                 h.SonAlim = DateTime.UtcNow;
-                if (tip == 1)
+                if (tip == BagHat.Bilgi)
                 {
                     int s;
                     string u;
                     TimeSpan f;
                     // A version other than 1 ends the session, and the wait before the next
                     // attempt grows.
-                    if (!BagBilgi.Oku(v, out s, out u, out f) || s != 1) { surumRed = true; break; }
+                    if (!BagBilgi.Oku(v, out s, out u, out f) || s != BagHat.Surum) { surumRed = true; break; }
                     karsiSurum = u;
                     Interlocked.Exchange(ref saatFarki, f.Ticks);
                 }
-                else if (tip == 2)
+                else if (tip == BagHat.Liste)
                 {
                     lock (karsi)
                     {
@@ -156,7 +156,7 @@ internal class BagIstemci : IDisposable
                         if (b != null) { try { b(ep); } catch (Exception x) { Log.Error("Bağlantı bildirimi", x); } }
                     }
                 }
-                else if (tip == 7)
+                else if (tip == BagHat.Red)
                 {
                     // Only a refusal starting with "surum" marks a version mismatch. Any other
                     // type 7 just ends the session.
@@ -201,29 +201,28 @@ internal class BagIstemci : IDisposable
             sonZaman[ad] = DateTime.UtcNow;
             return true;
         };
-        ManualResetEvent b;
-        int art;
+        int aralikMs;
         do
         {
             if (h.Kapali) break;
             if (hazir())
             try
             {
-                Dictionary<string, string> bizim = liste.Tara(), von;
+                Dictionary<string, string> bizim = liste.Tara(), karsiKopya;
                 // The list is copied so the receive thread can replace it during the comparison.
-                lock (karsi) von = new Dictionary<string, string>(karsi, StringComparer.Ordinal);
+                lock (karsi) karsiKopya = new Dictionary<string, string>(karsi, StringComparer.Ordinal);
                 int say = 0;
                 string e, q;
                 // Outside the first receive, the own file is sent when it exists here and the main
                 // computer has it missing or with another hash.
-                if (!IlkAlim && bizim.TryGetValue(kendi, out e) && !(von.TryGetValue(kendi, out q) && q == e))
+                if (!IlkAlim && bizim.TryGetValue(kendi, out e) && !(karsiKopya.TryGetValue(kendi, out q) && q == e))
                     if (kuyruga(kendi, e)) h.DosyaKuyruk(kendi);
-                foreach (KeyValuePair<string, string> kv in von)
+                foreach (KeyValuePair<string, string> kv in karsiKopya)
                     if (!string.Equals(kv.Key, kendi, StringComparison.OrdinalIgnoreCase) || (IlkAlim && !bizim.ContainsKey(kv.Key)))
                         if (!bizim.TryGetValue(kv.Key, out e) || e != kv.Value)
                         {
                             say++;
-                            if (kuyruga(kv.Key, kv.Value)) h.Kuyruk(3, kv.Key);
+                            if (kuyruga(kv.Key, kv.Value)) h.Kuyruk(BagHat.Iste, kv.Key);
                         }
                 // say also counts differences held back by the repeat limit, so Tamam is set only
                 // when nothing differs.
@@ -231,9 +230,8 @@ internal class BagIstemci : IDisposable
             }
             catch (IOException) { }
             catch (Exception x) { Log.Error("Bağlantı eşitleme", x); }
-            b = bitti;
-            art = hazir() ? TaramaMs : 50;   // liste gelene dek sık bakılır
-        } while (!b.WaitOne(art));
+            aralikMs = hazir() ? TaramaMs : 50;   // liste gelene dek sık bakılır
+        } while (!bitti.WaitOne(aralikMs));
     }
 
     public void Dispose()

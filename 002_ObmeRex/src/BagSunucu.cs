@@ -189,7 +189,7 @@ internal class BagSunucu : IDisposable
         // healthy link under that limit.
         c.ReceiveTimeout = SessizMs;
         h.Baslat();
-        h.Kuyruk(1, BagBilgi.Yaz(surum));
+        h.Kuyruk(BagHat.Bilgi, BagBilgi.Yaz(surum));
 
         try
         {
@@ -201,16 +201,16 @@ internal class BagSunucu : IDisposable
                 byte tip;
                 byte[] v = o.Al(out tip);
                 h.SonAlim = DateTime.UtcNow;
-                if (tip == 1)
+                if (tip == BagHat.Bilgi)
                 {
                     int s;
                     string u;
                     TimeSpan f;
                     // Any version other than 1 gets a type 7 refusal, and the connection closes
                     // once queued messages are sent.
-                    if (!BagBilgi.Oku(v, out s, out u, out f) || s != 1)
+                    if (!BagBilgi.Oku(v, out s, out u, out f) || s != BagHat.Surum)
                     {
-                        h.Kuyruk(7, "surum|" + 1);
+                        h.Kuyruk(BagHat.Red, "surum|" + BagHat.Surum);
                         h.SonundaKapat();
                         continue;
                     }
@@ -221,10 +221,10 @@ internal class BagSunucu : IDisposable
                     if (!nb.Tanisti)
                     {
                         nb.Tanisti = true;
-                        h.Kuyruk(2, ListeMetni(liste.Tara()));
+                        h.Kuyruk(BagHat.Liste, ListeMetni(liste.Tara()));
                     }
                 }
-                else if (nb.Tanisti && !h.DosyaIletisi(tip, v) && tip == 3)
+                else if (nb.Tanisti && !h.DosyaIletisi(tip, v) && tip == BagHat.Iste)
                 {
                     string ad = Encoding.UTF8.GetString(v);
                     if (BagDosya.AdOk(ad)) h.DosyaKuyruk(ad);
@@ -266,7 +266,7 @@ internal class BagSunucu : IDisposable
                     sonListe = d;
                     List<Bag> b;
                     lock (baglar) b = baglar.Values.Where(x => x.Tanisti).ToList();
-                    foreach (Bag x in b) x.Hat.Kuyruk(2, d);
+                    foreach (Bag x in b) x.Hat.Kuyruk(BagHat.Liste, d);
                 }
             }
             catch (IOException) { }

@@ -20,11 +20,11 @@ internal static class EskiVeresiye {
     int at = 4 + n + 4;
     var boyutlar = new System.Collections.Generic.Dictionary<string, long>(System.StringComparer.OrdinalIgnoreCase);
     while (at + 8 <= b.Length) {
-      int ad = System.BitConverter.ToInt32(b, at + 4);
-      if (ad == 0 && System.BitConverter.ToInt32(b, at) == 0) break;
-      if (ad <= 0 || ad > 1024 || at + 8 + ad + 12 > b.Length) throw new System.IO.InvalidDataException("Yedek dosyası bozuk ya da yarım.");
-      string isim = System.Text.Encoding.UTF8.GetString(b, at + 8, ad);
-      int p = at + 8 + ad, paket = System.BitConverter.ToInt32(b, p + 8);
+      int adBoyu = System.BitConverter.ToInt32(b, at + 4);
+      if (adBoyu == 0 && System.BitConverter.ToInt32(b, at) == 0) break;
+      if (adBoyu <= 0 || adBoyu > 1024 || at + 8 + adBoyu + 12 > b.Length) throw new System.IO.InvalidDataException("Yedek dosyası bozuk ya da yarım.");
+      string isim = System.Text.Encoding.UTF8.GetString(b, at + 8, adBoyu);
+      int p = at + 8 + adBoyu, paket = System.BitConverter.ToInt32(b, p + 8);
       byte[] ilk = Unz(b, p + 12, paket);
       at = p + 12 + paket;
       // This entry only supplies unpacked sizes; it is not returned. A line such as
@@ -153,11 +153,11 @@ internal static class EskiVeresiye {
   }
 
   public static Sonuc Onizle(Db db, Veri v) {
-    System.Collections.Generic.HashSet<long> yok;
-    Esle(db, v, out yok);
+    System.Collections.Generic.HashSet<long> varOlan;
+    Esle(db, v, out varOlan);
     var kart = new System.Collections.Generic.HashSet<long>(System.Linq.Enumerable.Select(v.Kartlar, k => k.Id));
     return new Sonuc {
-      VarOlan = yok.Count,
+      VarOlan = varOlan.Count,
       Hareket = System.Linq.Enumerable.Count(v.Hareketler, h => Alinir(h, kart)),
       Atlanan = v.Hareketler.Count - System.Linq.Enumerable.Count(v.Hareketler, h => Alinir(h, kart)),
       Borclu = System.Linq.Enumerable.Count(v.Kartlar, k => k.Bakiye > 0),
@@ -167,8 +167,8 @@ internal static class EskiVeresiye {
 
   public static Sonuc Aktar(Db db, Veri v, string bugun) {
     var sonuc = new Sonuc();
-    System.Collections.Generic.HashSet<long> yok;
-    var map = Esle(db, v, out yok);
+    System.Collections.Generic.HashSet<long> varOlan;
+    var map = Esle(db, v, out varOlan);
     // Seeded from existing movement ids so a repeated import skips them. Add also rejects a
     // duplicate id within the same backup.
     var mevcut = new System.Collections.Generic.HashSet<string>(System.Linq.Enumerable.Select(db.tx, t => t.id));
@@ -178,7 +178,7 @@ internal static class EskiVeresiye {
     foreach (Kart k in v.Kartlar) {
       Customer c;
       if (map.TryGetValue(k.Id, out c)) {
-        if (yok.Contains(k.Id)) sonuc.VarOlan++;
+        if (varOlan.Contains(k.Id)) sonuc.VarOlan++;
         // mevcut kişide telefon yoksa yedektekiyle doldurulur
         if (c.phone == null || c.phone.Trim().Length == 0) c.phone = Telefon(k);
         continue;

@@ -25,14 +25,14 @@ static class LanPath
         {
             // The host of a UNC path: "\\TEZGAH-PC\ObmeRexOrtak" gives "tezgah-pc". An '@' in the
             // host means a user or port form, so it is treated as an internet connection.
-            string bak = low.TrimStart('\\'); string svc = bak.Split('\\')[0];
-            if (svc.Contains("@")) return "İnternet üzerinden bağlantı kullanılamaz.";
+            string host = low.TrimStart('\\').Split('\\')[0];
+            if (host.Contains("@")) return "İnternet üzerinden bağlantı kullanılamaz.";
             System.Net.IPAddress ip;
-            if (System.Net.IPAddress.TryParse(svc, out ip))
+            if (System.Net.IPAddress.TryParse(host, out ip))
             { byte[] o = ip.GetAddressBytes();
               if (o.Length != 4 || !((o[0] == 10) || (o[0] == 192 && o[1] == 168) || (o[0] == 172 && o[1] >= 16 && o[1] <= 31)))
                   return "Bu adres eczanenin yerel ağında değil."; }
-            else if (svc.Contains(".") && !svc.EndsWith(".local") && !svc.EndsWith(".lan") && !svc.EndsWith(".home"))
+            else if (host.Contains(".") && !host.EndsWith(".local") && !host.EndsWith(".lan") && !host.EndsWith(".home"))
                 return "Bu bir internet adresine benziyor; ana bilgisayarın adını kullanın.";
             return null;
         }

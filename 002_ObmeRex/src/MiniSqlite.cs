@@ -84,8 +84,8 @@ internal sealed class MiniSqlite : IDisposable {
         Marshal.Copy(data, 0, mem, data.Length);
         // Flag 0x04 is SQLITE_DESERIALIZE_READONLY. Without SQLITE_DESERIALIZE_FREEONCLOSE, this
         // class keeps ownership of mem, and equal size and buffer size leave no room to grow.
-        int rc = sqlite3_deserialize(db, Z("main"), mem, (long)data.Length,
-            (long)data.Length, 0x04);
+        int rc = sqlite3_deserialize(db, Z("main"), mem, data.Length,
+            data.Length, 0x04);
         if (rc != 0)
             throw new InvalidOperationException("Veritabanı açılamadı (" + rc
                 + ")");

@@ -305,7 +305,7 @@ class BagListe
 
     public Dictionary<string, string> Tara()
     {
-        var biris = new Dictionary<string, string>(StringComparer.Ordinal);
+        var bulunan = new Dictionary<string, string>(StringComparer.Ordinal);
         lock (bilinen)
         foreach (string yol in Directory.GetFiles(klasor, "ObmeRex-Veri-*.json"))
         {
@@ -319,7 +319,7 @@ class BagListe
                 // hash without reading the file.
                 string imza = fi.LastWriteTimeUtc.Ticks + "|" + fi.Length;
                 string[] eski;
-                if (bilinen.TryGetValue(ad, out eski) && eski[0] == imza) { biris[ad] = eski[1]; continue; }
+                if (bilinen.TryGetValue(ad, out eski) && eski[0] == imza) { bulunan[ad] = eski[1]; continue; }
                 string hash;
                 using (var f = BagDosya.Ac(yol)) hash = BagDosya.Sha(f);
                 // The file is checked again after hashing. A file that changed while being read is
@@ -327,12 +327,12 @@ class BagListe
                 fi.Refresh();
                 if (!fi.Exists || (fi.LastWriteTimeUtc.Ticks + "|" + fi.Length) != imza) continue; // yarıda yazılıyordur; sonrakinde alınır
                 bilinen[ad] = new[] { imza, hash };
-                biris[ad] = hash;
+                bulunan[ad] = hash;
             }
-            catch (IOException) { string[] v; if (bilinen.TryGetValue(ad, out v)) biris[ad] = v[1]; }
+            catch (IOException) { string[] v; if (bilinen.TryGetValue(ad, out v)) bulunan[ad] = v[1]; }
             catch (UnauthorizedAccessException) { }
         }
-        return biris;
+        return bulunan;
     }
 }
 
@@ -555,13 +555,13 @@ static class BagBilgi
     // UTC tick
     public static string Yaz(string surum) { return BagHat.Surum + "|" + surum + "|" + DateTime.UtcNow.Ticks; }
 
-    public static bool Oku(byte[] v, out int bag, out string surum, out TimeSpan fark)
+    public static bool Oku(byte[] v, out int bagSurumu, out string surum, out TimeSpan fark)
     {
-        bag = 0; surum = ""; fark = TimeSpan.Zero;
+        bagSurumu = 0; surum = ""; fark = TimeSpan.Zero;
         string[] p = Encoding.UTF8.GetString(v).Split('|');
         long ticks;
         // Ticks are range-checked so the DateTime constructor cannot throw.
-        if (p.Length < 3 || !int.TryParse(p[0], out bag) || !long.TryParse(p[2], out ticks) || ticks < 0 || ticks > DateTime.MaxValue.Ticks) return false;
+        if (p.Length < 3 || !int.TryParse(p[0], out bagSurumu) || !long.TryParse(p[2], out ticks) || ticks < 0 || ticks > DateTime.MaxValue.Ticks) return false;
         // The peer's version text is cut to 20 characters.
         surum = p[1].Length > 20 ? p[1].Substring(0, 20) : p[1];
         // Positive when the peer's clock is ahead of ours.
