@@ -147,32 +147,32 @@ static class ListPainters
             float icS = U.P(36), icX = r.X + U.P(6), icY = r.Y + (r.Height - icS) / 2f;
             using (SolidBrush cb = new SolidBrush(Theme.Mix(Theme.Card, accent, Theme.Dark ? 0.25f : 0.12f))) g.FillEllipse(cb, icX, icY, icS, icS);
             using (Font fi = new Font(Glyph.Family, 10.5f))
-                TextRenderer.DrawText(g, debt ? "\uE74A" : "\uE74B", fi, new Rectangle((int)icX, (int)icY, (int)icS, (int)icS), accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, debt ? Glyph.Up : Glyph.Down, fi, new Rectangle((int)icX, (int)icY, (int)icS, (int)icS), accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             int left = (int)(icX + icS + U.P(14));
             int amtW = U.P(150), arrowW = U.P(26), descW = U.P(110);
             int amtX = r.Right - arrowW - amtW;
             // Above this width, description gets its own column and leaves the subtitle. -1 means
             // no column.
-            int colFirm = r.Width > U.P(560) ? amtX - descW - U.P(16) : -1;
-            int balW = (colFirm > 0 ? colFirm : amtX) - U.P(12);
+            int descX = r.Width > U.P(560) ? amtX - descW - U.P(16) : -1;
+            int textRight = (descX > 0 ? descX : amtX) - U.P(12);
             // Debt rows append " × qty" whenever a quantity is present, including 1. Payment rows
             // never do.
             string mainT = (debt ? "Veresiye" : "Tahsilat") + (refno.Length > 0 ? " · " + refno : "") + (debt && qty.Length > 0 && qty != "1" ? " × " + qty : (debt && qty == "1" ? " × 1" : ""));
-            string subT = ((colFirm > 0 ? "" : desc) + (date.Length > 0 ? (colFirm > 0 ? "" : " · ") + "Reçete " + date : ""));
+            string subT = ((descX > 0 ? "" : desc) + (date.Length > 0 ? (descX > 0 ? "" : " · ") + "Reçete " + date : ""));
             using (Font fm = new Font(U.FontName, 10.5f, FontStyle.Bold),
                          fs = new Font(U.FontName, 8.5f),
                          fa = new Font(U.FontName, 11f, FontStyle.Bold))
             {
                 // With no subtitle, the main text is centred in the full row height.
                 if (subT.Length > 0)
-                { TextRenderer.DrawText(g, mainT, fm, new Rectangle(left, r.Y + U.P(11), balW - left, U.P(22)), Theme.Text, One); TextRenderer.DrawText(g, subT, fs, new Rectangle(left, r.Y + U.P(34), balW - left, U.P(18)), Theme.SubText, One); }
-                else TextRenderer.DrawText(g, mainT, fm, new Rectangle(left, r.Y, balW - left, r.Height), Theme.Text, One);
-                if (colFirm > 0) TextRenderer.DrawText(g, desc, fs, new Rectangle(colFirm, r.Y, descW, r.Height), Theme.SubText, One);
+                { TextRenderer.DrawText(g, mainT, fm, new Rectangle(left, r.Y + U.P(11), textRight - left, U.P(22)), Theme.Text, One); TextRenderer.DrawText(g, subT, fs, new Rectangle(left, r.Y + U.P(34), textRight - left, U.P(18)), Theme.SubText, One); }
+                else TextRenderer.DrawText(g, mainT, fm, new Rectangle(left, r.Y, textRight - left, r.Height), Theme.Text, One);
+                if (descX > 0) TextRenderer.DrawText(g, desc, fs, new Rectangle(descX, r.Y, descW, r.Height), Theme.SubText, One);
                 TextRenderer.DrawText(g, amount.Replace("−", "-"), fa, new Rectangle(amtX, r.Y + U.P(10), amtW, U.P(24)), accent, One | TextFormatFlags.Right);
                 TextRenderer.DrawText(g, "Bakiye " + bal, fs, new Rectangle(amtX, r.Y + U.P(35), amtW, U.P(18)), Theme.SubText, One | TextFormatFlags.Right);
             }
             using (Font fchev = new Font(Glyph.Family, 9f))
-                TextRenderer.DrawText(g, "\uE76C", fchev, new Rectangle(r.Right - arrowW, r.Y, arrowW, r.Height), Theme.SubText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, Glyph.Chevron, fchev, new Rectangle(r.Right - arrowW, r.Y, arrowW, r.Height), Theme.SubText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         };
     }
 }

@@ -43,11 +43,11 @@ class InfoLabel : Label
                     string icon = null; Color c = li == 0 ? Theme.Text : Theme.SubText, ic = Theme.SubText;
                     // The order of these checks matters. An age such as "45 yaş" starts with a
                     // digit, so it has to be caught here before the phone rule below.
-                    if (s.EndsWith(" yaş")) icon = "\uE77B";
-                    else if (s == "Telefon eksik") { icon = "\uE7BA"; c = ic = warn; }
-                    else if (s.Length > 0 && char.IsDigit(s[0]) || s.StartsWith("+")) icon = "\uE717";
-                    else if (s.StartsWith("Raporlu ilaç") || s.StartsWith("Raporu")) { icon = "\uE95E"; c = ic = warn; }
-                    else if (s.StartsWith("Medula'dan")) { icon = "\uE73E"; ic = ok; }
+                    if (s.EndsWith(" yaş")) icon = Glyph.Contact;
+                    else if (s == "Telefon eksik") { icon = Glyph.Warn; c = ic = warn; }
+                    else if (s.Length > 0 && char.IsDigit(s[0]) || s.StartsWith("+")) icon = Glyph.Phone;
+                    else if (s.StartsWith("Raporlu ilaç") || s.StartsWith("Raporu")) { icon = Glyph.Health; c = ic = warn; }
+                    else if (s.StartsWith("Medula'dan")) { icon = Glyph.Check; ic = ok; }
                     if (icon != null) { TextRenderer.DrawText(g, icon, gf, new Rectangle(x, y, U.P(18), h), ic, one | TextFormatFlags.HorizontalCenter); x += U.P(22); }
                     int w = TextRenderer.MeasureText(g, s, f, Size.Empty, TextFormatFlags.NoPadding).Width;
                     // Clipping to the remaining width makes the last visible segment end in an

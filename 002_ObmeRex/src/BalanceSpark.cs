@@ -15,7 +15,7 @@ internal class BalanceSpark : Control
     {
         // At least two points are needed for a line, otherwise there is no summary.
         if (Values.Count < 2) return "";
-        return "Son " + Values.Count + " hareket · en yüksek " + U.Money((decimal)(float)System.Linq.Enumerable.Max(Values));
+        return "Son " + Values.Count + " hareket · en yüksek " + U.Money((decimal)System.Linq.Enumerable.Max(Values));
     }
 
     protected override void OnPaint(PaintEventArgs e)

@@ -74,7 +74,7 @@ class InfoCard : Form
         foreach (Control c in new Control[] { root, flow, head, foot }) c.Click += click;
         // foot already got the handler in the line above; subscribing it again would raise Opened
         // twice per click.
-        foreach (Control c in flow.Controls) if (c != (Control)foot) c.Click += click;
+        foreach (Control c in flow.Controls) if (c != foot) c.Click += click;
         foreach (Control c in new Control[] { root, flow, head })
         {
             c.Cursor = Cursors.Hand;

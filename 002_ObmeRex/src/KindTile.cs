@@ -69,7 +69,7 @@ class KindTile : RadioButton
             {
                 var c = new Rectangle(Width - U.P(26), U.P(8), U.P(18), U.P(18));
                 using (var br = new SolidBrush(tone)) g.FillEllipse(br, c);
-                TextRenderer.DrawText(g, "\uE73E", cf, c, Color.White,
+                TextRenderer.DrawText(g, Glyph.Check, cf, c, Color.White,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
         }
