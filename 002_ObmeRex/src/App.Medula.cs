@@ -6,11 +6,11 @@ internal static partial class Medula
 {
     private static List<dynamic> OrderHeads(dynamic doc, IntPtr host)
     {
-        int orderHeadTail;
+        int orderHeadIndex;
         bool orderHeadKnown;
         lock (orderHeadCache)
         {
-            orderHeadKnown = orderHeadCache.TryGetValue(host, out orderHeadTail);
+            orderHeadKnown = orderHeadCache.TryGetValue(host, out orderHeadIndex);
         }
 
         // A zero host never uses the cache. A cached index is reused only while it still points at
@@ -19,27 +19,27 @@ internal static partial class Medula
         {
             try
             {
-                dynamic orderTail = doc.all.item(orderHeadTail);
+                dynamic cachedRow = doc.all.item(orderHeadIndex);
 
-                if (orderTail != null && Str(orderTail.tagName) == "TR" && Key(Txt(orderTail)).Contains("barkod"))
+                if (cachedRow != null && Str(cachedRow.tagName) == "TR" && Key(Txt(cachedRow)).Contains("barkod"))
                 {
                     List<dynamic> cachedHead = new List<dynamic>();
-                    cachedHead.Add(orderTail);
+                    cachedHead.Add(cachedRow);
                     return cachedHead;
                 }
             }
             catch { }
         }
 
-        dynamic orderMeasure = doc.body.createTextRange();
+        dynamic orderRange = doc.body.createTextRange();
         // Keyed by sourceIndex, so several "Barkod" matches inside one row add that row only once.
         HashSet<int> orderSeen = new HashSet<int>();
         List<dynamic> orderHeads = new List<dynamic>();
 
         // Layout ölçüm koruması — boş DOM'da collapse'sız döngü CPS'i felç eder.
-        for (int i = 0; i < 40 && (bool)orderMeasure.findText("Barkod", 1000000, 0); i++)
+        for (int i = 0; i < 40 && (bool)orderRange.findText("Barkod", 1000000, 0); i++)
         {
-            dynamic orderCandidate = orderMeasure.parentElement();
+            dynamic orderCandidate = orderRange.parentElement();
             // Climbs to the nearest TR. Reaching BODY first means the match is outside any table
             // row, so it is dropped.
             while (orderCandidate != null)
@@ -58,7 +58,7 @@ internal static partial class Medula
                 break;
             }
 
-            orderMeasure.collapse(false);
+            orderRange.collapse(false);
         }
 
         return orderHeads;

@@ -198,9 +198,9 @@ static class Krom
             {
                 // Service id and interface id are both IAccessible2. The pointer returned is
                 // released at once.
-                Guid ia2 = IidAccessible2, unk = IidAccessible2;
+                Guid ia2 = IidAccessible2, riid = IidAccessible2;
                 IntPtr o;
-                if (sp.QueryService(ref ia2, ref unk, out o) == 0 && o != IntPtr.Zero)
+                if (sp.QueryService(ref ia2, ref riid, out o) == 0 && o != IntPtr.Zero)
                     Marshal.Release(o);
             }
         }
@@ -722,12 +722,12 @@ static class Krom
             if (!UseOcr(Engine(win).StartsWith("tarayıcı"), ss.DrugWord,
                     ss.Seq.OfType<KTable>().Any(t => t.Rows.Count > 1), PageSeen(ss)))
                 return OcrNoteFor(false, -1);
-            List<EkranOcr.Word> una = null;
-            try { una = EkranOcr.CachedWords(win, 30, 30) ?? EkranOcr.ReadWordsSakla(win, 6000); } catch { }
-            if (una == null) return OcrAlinamadiNotu(EkranOcr.SonNeden);
-            rows = OcrSayfa.HeadTableRows(una);
-            cols = OcrSayfa.HeadCols(una);
-            return OcrNoteFor(true, rows) + (rows > 0 && cols.Length > 0 ? " (sütunlar: " + cols + "; " + OcrSayfa.Doluluk(una) + ")" : "");
+            List<EkranOcr.Word> words = null;
+            try { words = EkranOcr.CachedWords(win, 30, 30) ?? EkranOcr.ReadWordsSakla(win, 6000); } catch { }
+            if (words == null) return OcrAlinamadiNotu(EkranOcr.SonNeden);
+            rows = OcrSayfa.HeadTableRows(words);
+            cols = OcrSayfa.HeadCols(words);
+            return OcrNoteFor(true, rows) + (rows > 0 && cols.Length > 0 ? " (sütunlar: " + cols + "; " + OcrSayfa.Doluluk(words) + ")" : "");
         }
         string dol = "";
         try

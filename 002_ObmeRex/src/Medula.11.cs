@@ -22,10 +22,10 @@ static partial class Medula
    var rows=TopRows(SliceTable(Str(html),0));
    int hi=rows.FindIndex(x=>x.Exists(c=>Key(c.T)=="barkod"));
    if(hi<0)continue;
-   int bc=-1,nc=-1,qc=-1,ac=-1;bool v3=false;
+   int bc=-1,nc=-1,qc=-1,ac=-1;bool hasVer=false;
    for(int i=0;i<rows[hi].Count;i++){string k2=Key(rows[hi][i].T);
-    if(k2=="barkod")bc=i;if(k2=="adı")nc=i;if(k2.StartsWith("stk")||k2.StartsWith("stok"))qc=i;if(k2.StartsWith("adet"))ac=i;if(k2.StartsWith("verilebilece"))v3=true;}
-   if(bc<0||nc<0||qc<0||!v3)continue;
+    if(k2=="barkod")bc=i;if(k2=="adı")nc=i;if(k2.StartsWith("stk")||k2.StartsWith("stok"))qc=i;if(k2.StartsWith("adet"))ac=i;if(k2.StartsWith("verilebilece"))hasVer=true;}
+   if(bc<0||nc<0||qc<0||!hasVer)continue;
    if(depth==0 && host!=IntPtr.Zero)lock(orderHeadCache)orderHeadCache[host]=(int)head.sourceIndex;
    var found=new List<OrderDrug>();var rowIndexes=new List<int>();
    for(int ri=hi+1;ri<rows.Count;ri++)
@@ -38,8 +38,8 @@ static partial class Medula
     if(!Regex.IsMatch(barcode,"^\\d{8,14}$") || Regex.Matches(name,@"\p{L}").Count<3)continue;
     // The quantity column is optional and defaults to 1; if present, its value must be 1 to 999 or
     // the row is dropped.
-    int qty1=1;if(ac>=0 && ac<cells.Count && (!int.TryParse(OrderCellHtml(cells[ac]),out qty1) || qty1<1 || qty1>999))continue;
-    found.Add(new OrderDrug{Barcode=barcode,Name=name,Quantity=qty1,Stock=st});rowIndexes.Add(ri);
+    int qty=1;if(ac>=0 && ac<cells.Count && (!int.TryParse(OrderCellHtml(cells[ac]),out qty) || qty<1 || qty>999))continue;
+    found.Add(new OrderDrug{Barcode=barcode,Name=name,Quantity=qty,Stock=st});rowIndexes.Add(ri);
    }
    if(found.Count==0)continue;
    var ra=anc.getBoundingClientRect();

@@ -17,7 +17,7 @@ internal static partial class Medula
         // A null Html or T counts as empty, so this never returns null.
         return (m.Success ? m.Groups[1].Value : (cell.T ?? "")).Trim();
     }
-    static string adt(string u) { return Medula.PageNote(u, null); }
+    static string AdresNotu(string u) { return Medula.PageNote(u, null); }
     static readonly Regex CellTag = new Regex(@"<(/?)(td|th)\b[^>]*>", RegexOptions.IgnoreCase);
     static readonly Regex TableTag = new Regex(@"<(/?)(table|tr|td|th)\b[^>]*>", RegexOptions.IgnoreCase);
     /// <summary>

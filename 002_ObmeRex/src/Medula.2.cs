@@ -30,17 +30,16 @@ internal static partial class Medula
 
         // The first window where FindTable succeeds is read whole. A failure while reading it
         // returns the error without trying the remaining windows.
-        foreach (object win in docs)
+        foreach (object docObj in docs)
         {
-            object iframe;
-            object tableEls = FindTable(win, 0, out iframe);
-            if (tableEls == null) continue;
+            object owner;
+            object table = FindTable(docObj, 0, out owner);
+            if (table == null) continue;
 
             try
             {
-                dynamic doc = iframe;
-                string html = (string)doc.body.outerHTML;
-                return ParseHtml(html);
+                dynamic doc = owner;
+                return ParseHtml((string)doc.body.outerHTML);
             }
             catch (Exception e)
             {
@@ -405,11 +404,11 @@ internal static partial class Medula
     }
     private static string LabelLoose(List<string> cells, string label)
     {
-        System.Func<string, string> base_ = s => System.Text.RegularExpressions.Regex.Replace((s ?? "").ToLower(U.TR), @"[\s\.\:\*\(\)]", "");
-        string target = base_(label);
+        System.Func<string, string> norm = s => System.Text.RegularExpressions.Regex.Replace((s ?? "").ToLower(U.TR), @"[\s\.\:\*\(\)]", "");
+        string target = norm(label);
         for (int i = 0; i < cells.Count; i++)
         {
-            if (base_(cells[i]) != target) continue;
+            if (norm(cells[i]) != target) continue;
             // The value is looked for in the next four cells only. Empty cells and a lone ":" are
             // passed over.
             for (int j = i + 1; j < System.Math.Min(cells.Count, i + 5); j++)
@@ -431,29 +430,29 @@ internal static partial class Medula
     // --- Medula tablolarını yalnız yapı ve başlık kelimeleriyle özetler; hasta verisi içermez.
     public static string RxShape(string html)
     {
-        var out_ = new System.Collections.Generic.List<string>();
+        var parts = new System.Collections.Generic.List<string>();
         foreach (Match tm in System.Text.RegularExpressions.Regex.Matches(html ?? "",
             "<table\\b[^>]*>", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
         {
-            var rows_ = TopRows(SliceTable(html, tm.Index));
+            var rows = TopRows(SliceTable(html, tm.Index));
             // Short cells only, so body text that mentions "barkod" does not mark a header.
-            int hi = rows_.FindIndex(r => r.Any(c => (c.T ?? "").Length <= 40 &&
+            int hi = rows.FindIndex(r => r.Any(c => (c.T ?? "").Length <= 40 &&
                 (c.T ?? "").ToLower(U.TR).Contains("barkod")));
             if (hi < 0 || hi > 5) continue; // başlık ilk satırlarda olmalı
-            var m_ = System.Text.RegularExpressions.Regex.Match(tm.Value, "\\bid=[\"']?([A-Za-z0-9_:.\\-]{1,40})",
+            var idMatch = System.Text.RegularExpressions.Regex.Match(tm.Value, "\\bid=[\"']?([A-Za-z0-9_:.\\-]{1,40})",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            var head = rows_[hi].Select(c => {
+            var head = rows[hi].Select(c => {
                 string t = (c.T ?? "").ToLower(U.TR).Trim();
                 if (t.Length == 0) return "-";
                 var ws = System.Text.RegularExpressions.Regex.Matches(t, "\\p{L}+")
                     .Cast<Match>().Select(x => x.Value).Where(x => ShapeWords.Contains(x)).ToList();
                 return t.Length <= 40 && ws.Count > 0 ? string.Join("+", ws.Distinct()) : "?";
             });
-            out_.Add((m_.Success ? m_.Groups[1].Value : "kimliksiz") + " " + rows_.Count
-                + " satır, hücre " + string.Join("/", rows_.Skip(hi).Take(3).Select(x => x.Count))
+            parts.Add((idMatch.Success ? idMatch.Groups[1].Value : "kimliksiz") + " " + rows.Count
+                + " satır, hücre " + string.Join("/", rows.Skip(hi).Take(3).Select(x => x.Count))
                 + ", başlık: " + string.Join("|", head.Take(16)));
-            if (out_.Count == 2) break; // ilk 2 tablo yeter; yanıtlar şişmesin
+            if (parts.Count == 2) break; // ilk 2 tablo yeter; yanıtlar şişmesin
         }
-        return "tablo şekli: " + (out_.Count == 0 ? "barkod başlıklı tablo yok" : string.Join(" ; ", out_));
+        return "tablo şekli: " + (parts.Count == 0 ? "barkod başlıklı tablo yok" : string.Join(" ; ", parts));
     }
 }

@@ -69,7 +69,7 @@ internal static partial class Medula
     private static string BarkodBul(string metin, out string ad)
     {
         ad = null;
-        string yapişik = null;
+        string ilkDizi = null;
         // Rakamlar arasındaki boşluklar siliniyor.
         foreach (Match m in Regex.Matches(
                      Regex.Replace(metin ?? "", "(?<=\\d)[ \u00A0]+(?=\\d)", ""),
@@ -78,7 +78,7 @@ internal static partial class Medula
             string d = m.Value;
             // The first digit run is kept as the fallback result when no run names a catalog
             // entry.
-            if (yapişik == null) yapişik = d;
+            if (ilkDizi == null) ilkDizi = d;
             // Önce sayının tamamı, sonra EAN-13 geçerli 13'lük parçalar.
             if (d.Length <= 14)
             {
@@ -98,7 +98,7 @@ internal static partial class Medula
         }
         // BarkodAdi may have left a blank name here, so the "not found" contract is restored.
         ad = null;
-        return yapişik;
+        return ilkDizi;
     }
     /// <summary>
     /// Expects at least 13 digit characters. Weights alternate 1,3 from the left. For

@@ -57,8 +57,8 @@ internal static partial class Medula
             // prescription owner be read from the same document.
             try
             {
-                Rx wa = RxIn(doc, 0);
-                if (wa != null) add(wa.Owner, wa.Tc, prog, pid);
+                Rx rx = RxIn(doc, 0);
+                if (rx != null) add(rx.Owner, rx.Tc, prog, pid);
             }
             catch { }
         }
@@ -67,15 +67,15 @@ internal static partial class Medula
         // document's program and pid.
         try
         {
-            IntPtr mine = Krom.Target();
-            if (mine != IntPtr.Zero)
+            IntPtr target = Krom.Target();
+            if (target != IntPtr.Zero)
             {
-                int mpid; GetWindowThreadProcessId(mine, out mpid);
-                string mprog = ProcName(mine);
-                var p = Krom.ReadPage(mine);
-                if (p != null) add((string)p.Name, (string)p.Tc, mprog, mpid);
-                var wa = Krom.ReadRx(mine);
-                if (wa != null) add((string)wa.Owner, (string)wa.Tc, mprog, mpid);
+                int mpid; GetWindowThreadProcessId(target, out mpid);
+                string mprog = ProcName(target);
+                var p = Krom.ReadPage(target);
+                if (p != null) add(p.Name, p.Tc, mprog, mpid);
+                var rx = Krom.ReadRx(target);
+                if (rx != null) add(rx.Owner, rx.Tc, mprog, mpid);
             }
         }
         catch { }

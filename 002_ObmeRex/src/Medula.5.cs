@@ -50,8 +50,8 @@ internal static partial class Medula
         if (!string.IsNullOrEmpty(url))
         {
             string u = url.Split('?', '#')[0];
-            Uri col;
-            if (Uri.TryCreate(u, UriKind.Absolute, out col)) u = col.AbsolutePath;
+            Uri uri;
+            if (Uri.TryCreate(u, UriKind.Absolute, out uri)) u = uri.AbsolutePath;
             // Runs of six or more digits become "#", so "/rx/1234567/a" gives "/rx/#/a".
             u = Regex.Replace(u, @"\d{6,}", "#");
             parts.Add("adres: " + (u.Length > 80 ? u.Substring(0, 80) : u));

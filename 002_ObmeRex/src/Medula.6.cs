@@ -36,19 +36,19 @@ internal static partial class Medula {
     }
 
     public static int Colorize(DateTime today, uint timeoutMs) {
-        var idrecs = new List<IntPtr>();
+        var hosts = new List<IntPtr>();
         List<object> docs;
-        try { docs = Docs(timeoutMs, IntPtr.Zero, idrecs); }
+        try { docs = Docs(timeoutMs, IntPtr.Zero, hosts); }
         catch { return 0; }
         int n = 0;
         for (int d = 0; d < docs.Count; ++d) {
-            // idrecs[d] is taken as the window for docs[d]. Botanik windows are skipped before any
+            // hosts[d] is taken as the window for docs[d]. Botanik windows are skipped before any
             // table search.
-            if (IsBotanikHost(idrecs[d])) continue;
+            if (IsBotanikHost(hosts[d])) continue;
             object source;
-            var best = FindTable(docs[d], 0, out source);
-            if (best == null) continue;
-            try { n += ColorTable(best, today); }
+            var table = FindTable(docs[d], 0, out source);
+            if (table == null) continue;
+            try { n += ColorTable(table, today); }
             catch (Exception x) { RenkHatasi(x.GetBaseException().Message); }
         }
         return n;

@@ -18,7 +18,7 @@ static partial class Medula {
     p.Tc = LabelValue(txts, "T.C. Kimlik Numarası");
     p.Name = LabelValue(txts, "Adı / Soyadı");
     // header detection from the table's own column names
-    var map = new Dictionary<string, int>(); int headerAt = 0;
+    var map = new Dictionary<string, int>(); int headerCount = 0;
     int rows = (int)table.rows.length;
     for (int r = 0; r < rows; r++) {
       dynamic tr = table.rows.item(r); dynamic cells = tr.cells; int cc = (int)cells.length;
@@ -39,14 +39,14 @@ static partial class Medula {
           else if (h == "adet") m2["qty"] = i;
           else if (h.Contains("kullanım") || h.Contains("kullanim")) m2["usage"] = i;
         }
-        // A header row is adopted only if it has a drug column. headerAt is one past the highest
+        // A header row is adopted only if it has a drug column. headerCount is one past the highest
         // mapped index, so with drug at 0 and qty at 5, rows under 6 cells are skipped.
-        if (m2.ContainsKey("drug")) { map = m2; headerAt = m2.Values.Max() + 1; }
+        if (m2.ContainsKey("drug")) { map = m2; headerCount = m2.Values.Max() + 1; }
         continue;
       }
-      if (map.Count == 0 || cc < headerAt) continue;
+      if (map.Count == 0 || cc < headerCount) continue;
       var vals = new string[cc];
-      for (int i = 0; i < cc; i++) vals[i] = (string)Txt(cells.item(i));
+      for (int i = 0; i < cc; i++) vals[i] = Txt(cells.item(i));
       Func<string, string> g = key => map.ContainsKey(key) ? vals[map[key]] : "";
       string dr = Regex.Replace(g("drug"), @"\s*\(\d{8,14}\)\s*$", "").Trim();  // strip barcode
       if (dr.Length == 0) continue;

@@ -99,31 +99,31 @@ internal static class OcrSayfa {
     static List<Seg> Cols(Row row, double h) {
         var cr = Segs(row.Words, h, false).Select(s => new Seg { Text = Canon(s.Text), R = s.R }).ToList();
         if (Tam(cr)) return cr;
-        var segs = row.Words.OrderBy(w => w.Rect.Left).ToList();
+        var sozcukler = row.Words.OrderBy(w => w.Rect.Left).ToList();
         var outp = new List<Seg>();
         Seg acik = null; Word son = null; int i = 0;
-        while (i < segs.Count) {
+        while (i < sozcukler.Count) {
             string anahtar = null; int adim = 0;
             // Longest run first, up to five words, so "Adet / Periyot / Doz" is taken before
             // "Adet".
-            for (int k = Math.Min(5, segs.Count - i); k >= 1 && anahtar == null; k--) {
-                var f = Fold(string.Concat(segs.Skip(i).Take(k).Select(w => w.Text)));
+            for (int k = Math.Min(5, sozcukler.Count - i); k >= 1 && anahtar == null; k--) {
+                var f = Fold(string.Concat(sozcukler.Skip(i).Take(k).Select(w => w.Text)));
                 if (f.Length == 0) continue;
                 // Keys under six letters, such as "adi" or "msj", must match exactly; only longer
                 // keys accept a 0.8 fuzzy score. The first matching entry in Phrases wins.
                 foreach (var rw in Phrases) if (f == rw[0] || (rw[0].Length >= 6 && Sim(f, rw[0]) >= 0.8)) { anahtar = rw[1]; adim = k; break; }
             }
             if (anahtar != null) {      // Bilinen sozluk ifadesi: sag komsusuna birlesmez, kendi kolon
-                var r = segs[i].Rect; for (int q = 1; q < adim; q++) r = Rectangle.Union(r, segs[i + q].Rect);
-                outp.Add(new Seg { Text = anahtar, R = r }); son = segs[i + adim - 1]; acik = null; i += adim; continue;
+                var r = sozcukler[i].Rect; for (int q = 1; q < adim; q++) r = Rectangle.Union(r, sozcukler[i + q].Rect);
+                outp.Add(new Seg { Text = anahtar, R = r }); son = sozcukler[i + adim - 1]; acik = null; i += adim; continue;
             }
             // A gap wider than 1.2 × h starts a new column; with h = 20 that is 24.
-            if (acik == null || segs[i].Rect.Left - son.Rect.Right > h * 1.2) {
-                acik = new Seg { Text = segs[i].Text, R = segs[i].Rect }; outp.Add(acik);
+            if (acik == null || sozcukler[i].Rect.Left - son.Rect.Right > h * 1.2) {
+                acik = new Seg { Text = sozcukler[i].Text, R = sozcukler[i].Rect }; outp.Add(acik);
             } else {    // anlic yakin: normal birlestirme
-                acik.Text += " " + segs[i].Text; acik.R = Rectangle.Union(acik.R, segs[i].Rect);
+                acik.Text += " " + sozcukler[i].Text; acik.R = Rectangle.Union(acik.R, sozcukler[i].Rect);
             }
-            son = segs[i]; i++;
+            son = sozcukler[i]; i++;
         }
         return Tam(outp) ? outp : cr;   // ikisi de tam degilse eski parca ayrimini korur
     }
@@ -164,9 +164,9 @@ internal static class OcrSayfa {
         }
         // If any row has a barcode, only those rows vote, and at least half of the voters must
         // hold such text.
-        var okunan = flags.Any(x => x[0]) ? flags.Where(x => x[0]).ToList() : flags;
-        int son2 = okunan.Count, n = okunan.Count(x => x[1]);
-        if (n == 0 || n * 2 < son2 || xl > xr) return;
+        var oylar = flags.Any(x => x[0]) ? flags.Where(x => x[0]).ToList() : flags;
+        int oySayisi = oylar.Count, n = oylar.Count(x => x[1]);
+        if (n == 0 || n * 2 < oySayisi || xl > xr) return;
         // Inserted before the first column starting to its right, keeping left-to-right order;
         // height is at least 1.
         int idx = cols.FindIndex(c => c.R.Left > xl);

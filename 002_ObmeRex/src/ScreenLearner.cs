@@ -171,7 +171,7 @@ class ScreenLearner
         if (TeslimAlanYer(best)) return null;                            // nasıl elde edilmiş olursa olsun: hastanın alıcısı asla öğrenilmez
         // A spot is learnt only when it holds at least 3 distinct patients and at least 90% of all
         // votes. Example: 9 of 10 passes, while 3 of 4 fails because 3 is below 3.6.
-        return (a.votes[best].Count >= 3 && a.votes[best].Count >= total * 0.9) ? best : null;
+        return (a.votes[best].Count >= NeedPatients && a.votes[best].Count >= total * 0.9) ? best : null;
     }
 
     public string LastDisabled { get; private set; }
@@ -275,8 +275,7 @@ class ScreenLearner
     /// Biçim: 'etiket|sağ' / 'etiket|alt'.</summary>
     public string ActiveAmount(string otomasyon)
     {
-        string key = otomasyon + AmountKind;
-        return Active(key);
+        return Active(otomasyon + AmountKind);
     }
 
     /// <summary>Okunan tutar: öğrenilmiş yer varsa ve okunan metin GEÇERLİ bir tutarsa; aksi halde
