@@ -1,5 +1,5 @@
 // STAND-IN for the Windows CNG elliptic-curve Diffie-Hellman classes (ECDiffieHellmanCng,
-// ECDiffieHellmanCngPublicKey, ECDiffieHellmanKeyDerivationFunction) with which bag.cs makes the
+// ECDiffieHellmanCngPublicKey, ECDiffieHellmanKeyDerivationFunction) with which BagOturum.cs makes the
 // LAN link's session key. Mono's System.Core has none of them. 002_ObmeRex/ObmeRex.csproj compiles
 // this file only where the OS is not Windows; on Windows the framework's own classes are used.
 // The work is done by BouncyCastle: NIST P-256 keys, the public key as CNG's ECCPUBLICBLOB
