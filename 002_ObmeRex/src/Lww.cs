@@ -68,7 +68,7 @@ static class Lww {
     public static void Stamp(Db d, Db bas) { Damgala(d, bas == null ? null : Cikar(bas)); }
     // Diff + damga; şimdiki görüntüyü taban olarak döndürür, 180 günden eski silme damgalarını atar.
     public static Taban Damgala(Db d, Taban bas) {
-        var sf = new Taban();
+        var yeniTaban = new Taban();
         // Created on first use so that stamps are always written into d itself.
         var stamps = d.stamps ?? (d.stamps = new Dictionary<string, string>());
         var now = NowStamp();
@@ -78,7 +78,7 @@ static class Lww {
             // With no base, or no base entry for this list, every present item counts as changed
             // and gets stamped.
             if (bas == null || !bas.Kayit.TryGetValue(pr.Name, out baseMap)) baseMap = new Dictionary<string, string>();
-            var nowMap = sf.Kayit[pr.Name] = new Dictionary<string, string>();
+            var nowMap = yeniTaban.Kayit[pr.Name] = new Dictionary<string, string>();
             var present = new HashSet<string>();
             foreach (var o in l) {
                 var id = IdOf(o); if (id == null) continue;
@@ -92,11 +92,11 @@ static class Lww {
             // between two snapshots leaves no trace.
             foreach (var id in baseMap.Keys) if (!present.Contains(id)) stamps[pr.Name + ":" + id] = now + "|D";   // silme damgası
         }
-        AyarBarkod(d, sf);
+        AyarBarkod(d, yeniTaban);
         // Settings are stamped only when a base with settings exists, so a run without a base
         // stamps items and barcodes but no settings.
-        if (bas != null && sf.Ayar != null && bas.Ayar != null)
-            foreach (var kv in sf.Ayar) { string bj; if (!bas.Ayar.TryGetValue(kv.Key, out bj) || bj != kv.Value) stamps["settings." + kv.Key] = now; }
+        if (bas != null && yeniTaban.Ayar != null && bas.Ayar != null)
+            foreach (var kv in yeniTaban.Ayar) { string bj; if (!bas.Ayar.TryGetValue(kv.Key, out bj) || bj != kv.Value) stamps["settings." + kv.Key] = now; }
         // A barcode removed from the dictionary gets no stamp of any kind.
         if (d.barcodes != null) foreach (var kv in d.barcodes) { string bb; if (bas == null || bas.Barkod == null || !bas.Barkod.TryGetValue(kv.Key, out bb) || bb != kv.Value) stamps["barcodes:" + kv.Key] = now; }
         var limit = DateTime.UtcNow.AddDays(-180).ToString("yyyyMMddHHmmssfff");
@@ -105,7 +105,7 @@ static class Lww {
         foreach (var eski in stamps.Where(kv => Dead(kv.Value) && string.CompareOrdinal(kv.Value, limit) < 0).Select(kv => kv.Key).ToList()) stamps.Remove(eski);
         // Passing this snapshot back as the next base keeps unchanged items and already-deleted
         // ids from being stamped again.
-        return sf;
+        return yeniTaban;
     }
     /// <summary>
     /// Format is 17 UTC digits with the year first, then "|" and the machine id. Because the digits
@@ -138,20 +138,20 @@ static class Lww {
                 // With no stamp of ours, an item we hold counts as "0" and an item we lack counts
                 // as no stamp at all, so theirs is taken. An id whose deletion stamp has expired
                 // can therefore come back.
-                var baseline = stA(key, idx.ContainsKey(id) ? "0" : null);
-                var theirs2 = stT(key) ?? "0";
+                var ourStamp = stA(key, idx.ContainsKey(id) ? "0" : null);
+                var theirStamp = stT(key) ?? "0";
                 // Only a strictly newer stamp wins; on equal stamps ours is kept.
-                var theirsWon = baseline == null || string.CompareOrdinal(theirs2, baseline) > 0;
+                var theirsWon = ourStamp == null || string.CompareOrdinal(theirStamp, ourStamp) > 0;
                 // A newer deletion of ours keeps the item deleted. A newer stamp of theirs revives
                 // it through ekle.
-                if (baseline != null && Dead(baseline) && !theirsWon) continue;
+                if (ourStamp != null && Dead(ourStamp) && !theirsWon) continue;
                 if (theirsWon) {
                     // In-place replacement relies on idx, so it must run before the removals below
                     // shift indices.
                     if (idx.ContainsKey(id)) { if (J(lm[idx[id]]) != J(o)) { lm[idx[id]] = o; dokundu = true; } }
                     else { ekle.Add(o); dokundu = true; }
                     // An unstamped version of theirs does not overwrite our stamp.
-                    if (theirs2 != "0") ms[key] = theirs2;
+                    if (theirStamp != "0") ms[key] = theirStamp;
                 }
             }
             foreach (var kv in idx) {   // karşı tarafta daha yeni silme damgası olan öğeler silinir

@@ -40,14 +40,14 @@ static class Program
         {
             using (var eski = System.Threading.Mutex.OpenExisting(EskiTekKopyaAdi))
             {
-                bool h;
+                bool alindi;
                 // An abandoned mutex still gives ownership, so it is treated like a successful
                 // wait. The mutex is released right after, because the old name is only waited on,
                 // never held. If no process has created it, OpenExisting throws, the outer catch
                 // swallows it and the method returns at once.
-                try { h = eski.WaitOne(15000); }
-                catch (System.Threading.AbandonedMutexException) { h = true; }
-                if (h) try { eski.ReleaseMutex(); } catch { }
+                try { alindi = eski.WaitOne(15000); }
+                catch (System.Threading.AbandonedMutexException) { alindi = true; }
+                if (alindi) try { eski.ReleaseMutex(); } catch { }
             }
         }
         catch { }
@@ -274,8 +274,7 @@ static class Program
                     {
                         // The running copy's thread waits on this event and brings its window out
                         // of the tray.
-                        var ev = System.Threading.EventWaitHandle.OpenExisting(ShowEventName);
-                        ev.Set();
+                        System.Threading.EventWaitHandle.OpenExisting(ShowEventName).Set();
                     }
                     catch { MessageBox.Show("ObmeRex zaten açık.", "ObmeRex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information); }
                 }
@@ -294,11 +293,11 @@ static class Program
             if (Store.Shared && !IkinciPc.Ulasilir(Store.DataDir, 3000))
             {
                 Log.Info("Ortak klasöre ulaşılamadı: " + Store.DataDir);
-                string donusLocal = Store.DataDir;
+                string klasor = Store.DataDir;
                 // If the pointer file cannot be read, the shared path itself is shown as the
                 // fallback.
-                try { if (File.Exists(Store.PointerFile)) donusLocal = File.ReadAllText(Store.PointerFile).Trim(); } catch { }
-                using (var bekle = new BaglantiBekleForm(donusLocal))
+                try { if (File.Exists(Store.PointerFile)) klasor = File.ReadAllText(Store.PointerFile).Trim(); } catch { }
+                using (var bekle = new BaglantiBekleForm(klasor))
                 {
                     if (bekle.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
                     Log.Info("Ortak klasöre ulaşıldı: " + bekle.Bulunan);

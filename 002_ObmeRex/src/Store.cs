@@ -389,9 +389,9 @@ static class Store {
     foreach (var file in PeerFiles()) {
       string sig = Sig(file);
       string eski; if (s.Seen.TryGetValue(file, out eski) && eski == sig) continue;
-      string fInfo = sig + "|" + s.KeyTag;        /* anahtar da imzaya eklenir */
-      if (s.Foreign.Contains(file) && s.ForeignSeen.TryGetValue(file, out eski) && eski == fInfo) continue;
-      var o = new Okunan { File = file, Sig = sig, Ftag = fInfo };
+      string ftag = sig + "|" + s.KeyTag;        /* anahtar da imzaya eklenir */
+      if (s.Foreign.Contains(file) && s.ForeignSeen.TryGetValue(file, out eski) && eski == ftag) continue;
+      var o = new Okunan { File = file, Sig = sig, Ftag = ftag };
       try {
         // Size is read twice, 150 ms apart. A file still changing is skipped without a result, so
         // no signature is stored and the next scan reads it.
@@ -500,16 +500,16 @@ static class Store {
     // Foreground and background writes share this lock, so only one Write runs at a time.
     lock (dosyaKilit) {
       if (TestYazmaMs > 0) System.Threading.Thread.Sleep(TestYazmaMs);
-      int vd = 0;
+      int deneme = 0;
       while (true) {
         try { Write(y.Metin); break; }
         catch (IOException) {
           // An IOException is retried up to four more times, 80 ms apart, only for a shared folder
           // that is not a UNC path.
-          if (!Shared || DataDir.StartsWith(@"\\") || vd >= 4) throw;
+          if (!Shared || DataDir.StartsWith(@"\\") || deneme >= 4) throw;
           System.Threading.Thread.Sleep(80);
         }
-        vd++;
+        deneme++;
       }
       // Anchored only once the text is on disk.
       Chain.Anchor(y.Head, y.Count);

@@ -53,16 +53,16 @@ internal static class Uzak
 
             // Each date is counted once, so several drugs reminded on the same day still count as
             // a single reminder.
-            HashSet<DateTime> komsu = new HashSet<DateTime>();
+            HashSet<DateTime> gelisGunleri = new HashSet<DateTime>();
             foreach (var j in h)
             {
-                komsu.Add(j.son.Value);
-                if (j.r.history != null) foreach (string d in j.r.history) { var d2 = Gun(d); if (d2.HasValue && d2.Value <= bugun) komsu.Add(d2.Value); }
+                gelisGunleri.Add(j.son.Value);
+                if (j.r.history != null) foreach (string d in j.r.history) { var d2 = Gun(d); if (d2.HasValue && d2.Value <= bugun) gelisGunleri.Add(d2.Value); }
             }
-            if (komsu.Count < 2) continue;           // bir kere uyarıldı: henüz uyarı değil
+            if (gelisGunleri.Count < 2) continue;           // bir kere uyarıldı: henüz uyarı değil
             if (penOf[g.Key].Any(p => p.status == "bekliyor" || p.status == "geldi")) continue;
 
-            DateTime son = komsu.Max();
+            DateTime son = gelisGunleri.Max();
             foreach (Tx t in txOf[g.Key]) { var d = Gun(t.date); if (d.HasValue && d.Value <= bugun && d.Value > son) son = d.Value; }
             foreach (Pending p in penOf[g.Key]) foreach (string s in new[] { p.created, p.done }) { var d = Gun(s); if (d.HasValue && d.Value <= bugun && d.Value > son) son = d.Value; }
 
@@ -70,26 +70,26 @@ internal static class Uzak
             // last refill 40 days ago with a 30-day interval is due 10 days ago. A payment 5 days
             // ago moves son past that date, so the fallback gives son plus 30 and the patient is
             // not late. Intervals of zero or less count as one day.
-            var alar = h.Select(x => x.son.Value.AddDays(Math.Max(1, x.r.intervalDays))).Where(d => d > son).ToList();
-            DateTime alam = alar.Count > 0 ? alar.Min() : son.AddDays(h.Min(x => Math.Max(1, x.r.intervalDays)));
+            var sonrakiTarihler = h.Select(x => x.son.Value.AddDays(Math.Max(1, x.r.intervalDays))).Where(d => d > son).ToList();
+            DateTime beklenenGun = sonrakiTarihler.Count > 0 ? sonrakiTarihler.Min() : son.AddDays(h.Min(x => Math.Max(1, x.r.intervalDays)));
 
-            int g_ = (int)(bugun.Date - alam).TotalDays;
-            if (g_ < enAz) continue;
+            int gecikme = (int)(bugun.Date - beklenenGun).TotalDays;
+            if (gecikme < enAz) continue;
             if ((bugun.Date - son).TotalDays > EnCok) continue;   // son hareket bir yıldan eski
             // Calls dated before the latest activity are ignored, so a stop made before a new
             // refill no longer hides the patient. Newest first relies on time strings sorting as
             // text.
-            List<CallLog> baska = callsOf[g.Key].Where(x => { var d = Gun(x.time); return d.HasValue && d.Value >= son; })
+            List<CallLog> gorusmeler = callsOf[g.Key].Where(x => { var d = Gun(x.time); return d.HasValue && d.Value >= son; })
                                                 .OrderByDescending(x => x.time, StringComparer.Ordinal).ToList();
-            CallLog ilk = baska.FirstOrDefault(x => x.result == Birak || x.result == Donus);
+            CallLog ilk = gorusmeler.FirstOrDefault(x => x.result == Birak || x.result == Donus);
             // Only the newest stop or resume call decides. A resume after a stop puts the patient
             // back on the normal list.
             if ((ilk != null && ilk.result == Birak) != gizli) continue;   // takibi bırakılanlar yalnız gizli listede
 
             var s2 = new Satir
             {
-                Cid = g.Key, Son = son, Gecikme = g_, Gelis = komsu.Count,
-                Gorusme = baska.FirstOrDefault(x => x.result != Donus)
+                Cid = g.Key, Son = son, Gecikme = gecikme, Gelis = gelisGunleri.Count,
+                Gorusme = gorusmeler.FirstOrDefault(x => x.result != Donus)
             };
             // Only drugs whose next date is strictly before today are listed. A null drug name
             // shows as empty.
