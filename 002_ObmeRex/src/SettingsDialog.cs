@@ -143,7 +143,7 @@ class SettingsDialog : Form
         Controls.Add(nav);
         Controls.Add(bottom);
 
-        // --- sayfalar (Ayarlar.cs'ta: BuildGeneral ... BuildSystem) ---
+        // --- sayfalar (BuildGeneral ... BuildSystem) ---
         BuildGeneral();
         BuildReminders();
         BuildWhatsApp();
