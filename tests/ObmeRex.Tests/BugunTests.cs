@@ -125,6 +125,8 @@ public class BugunTests : IDisposable
             f.AramaEkle(db.customers[0], "takip", Uzak.Birak, "");
             Assert.Empty(Uzak.Liste(db, Bugun, 7, false));
             Assert.Single(Uzak.Liste(db, Bugun, 7, true));
+            // Demo kaydı diske yazmadığından iki arama aynı milisaniyeye düşebilir; kullanıcı ikisini ayrı anlarda kaydeder.
+            System.Threading.Thread.Sleep(2);
             f.AramaEkle(db.customers[0], "takip", Uzak.Donus, "");
             Assert.Single(Uzak.Liste(db, Bugun, 7, false));
         }
